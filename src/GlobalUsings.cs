@@ -1,2 +1,1 @@
 global using Data;
-global using LimbaRun;

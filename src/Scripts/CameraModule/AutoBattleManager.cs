@@ -46,7 +46,7 @@ public class AutoBattleManager : MonoBehaviour
     private List<SpellPending> _pendingSpells = new List<SpellPending>();
 
     private bool _battleEnded = false;
-    private bool _battleReady;
+    private bool _battleReady = true;
     private Coroutine _autoBattleRoutine;
 
     private void Awake()

@@ -216,7 +216,8 @@ namespace Data
         SoulBag,
         GhostPocket,
         StuffedPockets,
-        BurningSouls
+        BurningSouls,
+        None
     }
 
     public enum SectionTemplate

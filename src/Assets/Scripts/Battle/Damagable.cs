@@ -23,6 +23,7 @@ public abstract class Damagable : MonoBehaviour
             int clamped = Mathf.Clamp(value, 0, MaxHealth);
             if (_currentHealth == clamped) return;
             _currentHealth = clamped;
+            OnHealthChanged();
         }
     }
 
@@ -113,6 +114,7 @@ public abstract class Damagable : MonoBehaviour
 
         int actualDamage = Mathf.Max(0, amount - _armor);
         _currentHealth = Mathf.Clamp(_currentHealth - actualDamage, 0, MaxHealth);
+        OnHealthChanged();
 
         if (_currentHealth <= 0 && !delayDeath)
             Die(source);
@@ -126,13 +128,14 @@ public abstract class Damagable : MonoBehaviour
     {
         if (amount <= 0 || _currentHealth >= MaxHealth) return;
         _currentHealth = Mathf.Clamp(_currentHealth + amount, 0, MaxHealth);
-
+        OnHealthChanged();
     }
 
     /// <summary>Полностью восстанавливает HP до максимума.</summary>
     public virtual void HealFull()
     {
         _currentHealth = MaxHealth;
+        OnHealthChanged();
     }
 
     /// <summary>Уничтожает юнит. Переопределяется в наследниках.</summary>

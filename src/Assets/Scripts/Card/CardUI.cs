@@ -14,7 +14,8 @@ public class CardUI : MonoBehaviour
     public enum VisualMode
     {
         Hand,
-        Table
+        Table,
+        TableZoom
     }
 
     [Header("UI Elements")]

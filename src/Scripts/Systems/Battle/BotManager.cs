@@ -527,7 +527,7 @@ public class BotManager : MonoBehaviour, IBattleBrain
 
             if (targetCard.TypeOfCard == BattleManager.Type.None)
             {
-                if (turn.CardToPut.spellTargetType == SpellTargetType.AnyCard ||
+                if (turn.CardToPut.spellTargetType == SpellTargetType.Any ||
                     turn.CardToPut.spellTargetType == SpellTargetType.EnemyOnly)
                 {
                     if (SpawnBotCard(turn.CardToPut, targetSlot) != null) return true;
@@ -535,7 +535,7 @@ public class BotManager : MonoBehaviour, IBattleBrain
                 continue;
             }
 
-            bool allows = turn.CardToPut.spellTargetType == SpellTargetType.AnyCard
+            bool allows = turn.CardToPut.spellTargetType == SpellTargetType.Any
                 || (turn.CardToPut.spellTargetType == SpellTargetType.PlayerOnly && targetCard.TypeOfCard == BattleManager.Type.Player)
                 || (turn.CardToPut.spellTargetType == SpellTargetType.EnemyOnly && targetCard.TypeOfCard == BattleManager.Type.Enemy);
 
@@ -650,7 +650,7 @@ public class BotManager : MonoBehaviour, IBattleBrain
     {
         List<TurnsModule> pool = GetPool(intensity);
         ModuleStartStatus requiredStartStatus =
-            _selectedModulesThisBattle == 0 ? ModuleStartStatus.First : ModuleStartStatus.FollowingOnly;
+            _selectedModulesThisBattle == 0 ? ModuleStartStatus.Start : ModuleStartStatus.NotStart;
 
         // Hard filters are intentionally separate from weighted randomness.
         List<TurnsModule> candidates = new List<TurnsModule>();

@@ -274,7 +274,7 @@ public sealed class NodeEventCardChoiceView : MonoBehaviour, IPointerEnterHandle
             CaptureLayoutPose();
 
         transform.DOKill();
-        MorphCardVisualMode(zoomed ? CardUI.VisualMode.TableZoomed : CardUI.VisualMode.Table);
+        MorphCardVisualMode(zoomed ? CardUI.VisualMode.TableZoom : CardUI.VisualMode.Table);
 
         if (zoomed)
         {

@@ -120,7 +120,7 @@ public class AttackService : IAttackService
     public Damagable FindTarget(Card attacker, Slot attackerSlot)
     {
         bool isPlayerCreature = attackerSlot.TypeOfSlot == BattleManager.Type.Player;
-        BattleManager.Type enemyType = isPlayerCreature ? BattleManager.Type.Bot : BattleManager.Type.Player;
+        BattleManager.Type enemyType = isPlayerCreature ? BattleManager.Type.Enemy : BattleManager.Type.Player;
         int frontRow = isPlayerCreature ? 2 : 3;
         int backRow = isPlayerCreature ? 1 : 4;
 
@@ -155,8 +155,7 @@ public class AttackService : IAttackService
         if (isBackRowAttacker)
         {
             // Проверка: враг в ПЕРЕДНЕМ ряду этой же колонки с тегом BlockLane
-            Slot frontRowBlockerSlot = _slotService.FindSlotByCoordinates(
-                column, isPlayerCreature ? 3 : 2);
+            Slot frontRowBlockerSlot = _slotService.FindSlotByCoordinates(column, frontRow);
             if (frontRowBlockerSlot != null && frontRowBlockerSlot.IsOccupied)
             {
                 Card blocker = frontRowBlockerSlot.CurrentCard;

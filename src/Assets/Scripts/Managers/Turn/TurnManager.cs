@@ -403,7 +403,7 @@ public class TurnManager : MonoBehaviour
                 return;
             }
 
-            _handManager.AddCard(drawnCard, animate: false);
+            _handManager.AddCard(drawnCard);
         }
     }
 

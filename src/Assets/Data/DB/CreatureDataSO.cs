@@ -1,0 +1,38 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>Эмоция портрета существа.</summary>
+public enum Emotion
+{
+    Neutral,
+    Calm,
+    Mocking,
+    Angry,
+    Friendly,
+    Threatening,
+    Flirty,
+    Sarcastic,
+    MouthStatic,
+    Thoughtful,
+    Happy,
+    Gloom,
+    Flattered,
+    Amazed,
+    Mad
+}
+
+/// <summary>Портрет существа для одной эмоции.</summary>
+[Serializable]
+public class CreatureAvatar
+{
+    public Emotion Emotion;
+    public Sprite Avatar;
+}
+
+/// <summary>Существо, которое говорит в диалогах, с портретами по эмоциям.</summary>
+[CreateAssetMenu(fileName = "New_Creature", menuName = "Dialogue/Creature")]
+public class CreatureDataSO : ScriptableObject
+{
+    public List<CreatureAvatar> CreatureAvatars = new List<CreatureAvatar>();
+}

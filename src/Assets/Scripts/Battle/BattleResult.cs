@@ -1,0 +1,7 @@
+/// <summary>Итог боя.</summary>
+public enum BattleResult
+{
+    Won,
+    Lost,
+    Conceded
+}

@@ -1,0 +1,7 @@
+/// <summary>Откуда экземпляр карты попал в колоду забега.</summary>
+public enum CardInstanceOrigin
+{
+    DeckGeneration,
+    EventGenerated,
+    ShadowMirror
+}

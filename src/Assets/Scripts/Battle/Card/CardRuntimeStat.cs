@@ -1,0 +1,9 @@
+/// <summary>Характеристика экземпляра карты, которую меняет модификатор забега.</summary>
+public enum CardRuntimeStat
+{
+    Health,
+    Damage,
+    Cost,
+    DamageIncreaseBlocked,
+    AbilityActivationsPerTurn
+}
