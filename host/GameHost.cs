@@ -25,6 +25,7 @@ namespace Host
         {
             _output = output;
             _scenes["Menu"] = MenuScene.Build;
+            _scenes[GameScene.Name] = GameScene.Build;
         }
 
         /// <summary>Resets the player and the game's static state, as a fresh start of the game does, and loads "Menu".</summary>
@@ -54,7 +55,7 @@ namespace Host
         /// <summary>The engine calls [RuntimeInitializeOnLoadMethod] methods at start; so does the host.</summary>
         private static void RunRuntimeInitializers()
         {
-            var game = typeof(SeededRandom).Assembly;
+            var game = typeof(GameEvents).Assembly;
             foreach (var type in game.GetTypes())
                 foreach (var m in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                     if (m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute)) && m.GetParameters().Length == 0)
@@ -117,46 +118,67 @@ namespace Host
             }
         }
 
-        /// <summary>The active object at PATH: names from a root, joined by '/'.</summary>
+        /// <summary>
+        /// The active object at PATH: names from a root, joined by '/'. Where active siblings share a name,
+        /// NAME#N picks the N-th of them, as `show` lists them.
+        /// </summary>
         public static GameObject Find(string path)
         {
             if (string.IsNullOrEmpty(path)) return null;
             string[] names = path.Split('/');
-            foreach (var root in Player.Roots().Where(r => r.activeInHierarchy && r.name == names[0]))
+            GameObject found = Pick(Player.Roots().Where(r => r.activeInHierarchy), names[0]);
+            for (int i = 1; i < names.Length && found != null; i++)
+                found = Pick(found.transform.children().Select(c => c.gameObject).Where(g => g.activeInHierarchy), names[i]);
+            return found;
+        }
+
+        private static GameObject Pick(IEnumerable<GameObject> candidates, string name)
+        {
+            int index = 1;
+            int hash = name.LastIndexOf('#');
+            if (hash > 0 && int.TryParse(name.Substring(hash + 1), out int n)) { index = n; name = name.Substring(0, hash); }
+            return candidates.Where(g => g.name == name).Skip(index - 1).FirstOrDefault();
+        }
+
+        /// <summary>Names as paths use them: NAME, or NAME#N where active siblings share it.</summary>
+        private static IEnumerable<(GameObject go, string label)> Label(IEnumerable<GameObject> siblings)
+        {
+            var list = siblings.Where(g => g.activeInHierarchy).ToList();
+            var seen = new Dictionary<string, int>();
+            foreach (var go in list)
             {
-                Transform t = root.transform;
-                for (int i = 1; i < names.Length && t != null; i++)
-                    t = t.children().FirstOrDefault(c => c.gameObject.activeInHierarchy && c.name == names[i]);
-                if (t != null) return t.gameObject;
+                seen[go.name] = seen.TryGetValue(go.name, out int k) ? k + 1 : 1;
+                bool shared = list.Count(g => g.name == go.name) > 1;
+                yield return (go, shared ? $"{go.name}#{seen[go.name]}" : go.name);
             }
-            return null;
         }
 
         private void Show(string path)
         {
             if (path.Length == 0)
             {
-                var roots = Player.Roots().Where(r => r.activeInHierarchy).ToList();
+                var roots = Label(Player.Roots()).ToList();
                 if (roots.Count == 0) _output.WriteLine("(no active objects)");
-                foreach (var root in roots) Print(root, 0);
+                foreach (var (root, label) in roots) Print(root, label, 0);
                 return;
             }
             var go = Find(path);
             if (go == null) _output.WriteLine($"error: no active object at '{path}'");
-            else Print(go, 0);
+            else Print(go, path.Split('/').Last(), 0);
         }
 
-        private void Print(GameObject go, int depth)
+        private void Print(GameObject go, string label, int depth)
         {
             var details = new List<string>();
             foreach (var text in go.GetComponents<TMP_Text>()) if (text.enabled) details.Add($"text \"{text.text.Replace("\n", "\\n")}\"");
             foreach (var text in go.GetComponents<Text>()) if (text.enabled) details.Add($"text \"{text.text.Replace("\n", "\\n")}\"");
             foreach (var button in go.GetComponents<Button>()) details.Add(button.IsInteractable() ? "button" : "button, not interactable");
+            foreach (var button in go.GetComponents<InteractableButton>()) details.Add(button.Interactable && button.enabled ? "button" : "button, not interactable");
             foreach (var slider in go.GetComponents<Slider>()) details.Add(string.Format(CultureInfo.InvariantCulture, "slider {0:0.##}", slider.value));
             foreach (var toggle in go.GetComponents<Toggle>()) details.Add(toggle.isOn ? "toggle on" : "toggle off");
-            _output.WriteLine(new string(' ', depth * 2) + go.name + (details.Count > 0 ? " [" + string.Join("; ", details) + "]" : ""));
-            foreach (var child in go.transform.children())
-                if (child.gameObject.activeInHierarchy) Print(child.gameObject, depth + 1);
+            _output.WriteLine(new string(' ', depth * 2) + label + (details.Count > 0 ? " [" + string.Join("; ", details) + "]" : ""));
+            foreach (var (child, childLabel) in Label(go.transform.children().Select(c => c.gameObject)))
+                Print(child, childLabel, depth + 1);
         }
     }
 

@@ -122,8 +122,13 @@ public class SelectionManager : MonoBehaviour
         if (_selectedCard != null && _selectedCard != card)
             DeselectCard();
 
-        card.SelectCard();
         _selectedCard = card;
+        card.SelectCard();
+        if (card.CurrentState != Card.State.Selected)
+        {
+            _selectedCard = null;
+            return;
+        }
 
         _cameraManager?.MoveToTable();
 

@@ -74,6 +74,8 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool activeSelfValue = true;
         internal bool dontDestroyOnLoad;
+        internal bool isAsset;
+        internal bool IsAsset => transform.root.gameObject.isAsset;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
 

@@ -12,7 +12,7 @@ public class CardDamagable : Damagable
 
     private Card Card => _card != null ? _card : _card = GetComponent<Card>();
 
-    public void InitializeHealth(int maxHealth, bool fromSaveLoad)
+    public new void InitializeHealth(int maxHealth, bool fromSaveLoad)
     {
         InitializeHealth(maxHealth, fillHealth: true);
         _reportedHealth = CurrentHealth;
