@@ -43,9 +43,9 @@ public class BattleStateMachine : MonoBehaviour
         GameEvents.OnTurnPreparationCompleted += HandleTurnPreparationCompleted;
         GameEvents.OnAutoBattleResolved += HandleAutoBattleResolved;
         GameEvents.OnPlayerDrawSoul += HandlePlayerDrawSoul;
-        MapEvents.OnBattleWon += HandleBattleEnded;
-        MapEvents.OnBattleLost += HandleBattleEnded;
-        MapEvents.OnBattleConceded += HandleBattleEnded;
+        MapEvents.OnBattleWon += HandleBattleWon;
+        MapEvents.OnBattleLost += HandleBattleLost;
+        MapEvents.OnBattleConceded += HandleBattleConceded;
     }
 
     private void OnDisable()
@@ -54,9 +54,9 @@ public class BattleStateMachine : MonoBehaviour
         GameEvents.OnTurnPreparationCompleted -= HandleTurnPreparationCompleted;
         GameEvents.OnAutoBattleResolved -= HandleAutoBattleResolved;
         GameEvents.OnPlayerDrawSoul -= HandlePlayerDrawSoul;
-        MapEvents.OnBattleWon -= HandleBattleEnded;
-        MapEvents.OnBattleLost -= HandleBattleEnded;
-        MapEvents.OnBattleConceded -= HandleBattleEnded;
+        MapEvents.OnBattleWon -= HandleBattleWon;
+        MapEvents.OnBattleLost -= HandleBattleLost;
+        MapEvents.OnBattleConceded -= HandleBattleConceded;
     }
 
     public void ResetForNewBattle()
@@ -141,10 +141,17 @@ public class BattleStateMachine : MonoBehaviour
             _playerDamagable.Heal(_soulsPerDraw);
     }
 
-    private void HandleBattleEnded()
+    private void HandleBattleWon() => EndBattle("победа");
+
+    private void HandleBattleLost() => EndBattle("поражение");
+
+    private void HandleBattleConceded() => EndBattle("ничья");
+
+    private void EndBattle(string result)
     {
         CurrentState = null;
         UpdateButtons();
+        Debug.Log($"BattleStateMachine: бой окончен, {result}.");
     }
 
     private void Enter(BattleState state)

@@ -1,0 +1,59 @@
+using System.Linq;
+using Host;
+using UnityEngine;
+
+namespace Game.Tests
+{
+    /// <summary>A battle in the game scene, started as the scene starts it.</summary>
+    public abstract class BattleTest : GameTest
+    {
+        protected BattleTest()
+        {
+            Start(GameScene.Name);
+            Do("wait 2");
+        }
+
+        protected static HandManager Hand => Find<HandManager>();
+        protected static Damagable PlayerSouls => At("Player").GetComponent<Damagable>();
+        protected static Damagable DemonSouls => At("Demon").GetComponent<Damagable>();
+        protected static BattleStateMachine Battle => Find<BattleStateMachine>();
+        protected static Slot SlotAt(int column, int line) => At($"Board/Slot {column}-{line}").GetComponent<Slot>();
+
+        /// <summary>The card design asset of the player's deck.</summary>
+        protected static CardDataSO Design(string name) =>
+            Find<DeckManager>().GetCardInstances().First(i => i.Design.cardName == name).Design;
+
+        /// <summary>The hand card with that name; drawn into the hand when the deal didn't bring it.</summary>
+        protected Card InHand(string name)
+        {
+            Card card = Hand.CardsInHand.FirstOrDefault(c => c.Data.Data.cardName == name);
+            if (card != null) return card;
+            Hand.AddCard(Design(name));
+            Do("wait 0.5");
+            return Hand.CardsInHand.Last();
+        }
+
+        protected Card Play(string name, int column, int line)
+        {
+            Card card = InHand(name);
+            Click(card);
+            if (card.CurrentState != Card.State.Selected) Click(card); // the first click brings the camera to the hand
+            Do("wait 0.5", $"click Board/Slot {column}-{line}", "wait 1.5");
+            return card;
+        }
+
+        /// <summary>A card put on a slot as the demon's brain puts it.</summary>
+        protected Card Spawn(string name, BattleManager.Type side, int column, int line)
+        {
+            var prefab = (GameObject)Serialized.Get(Hand, "_cardPrefab");
+            Slot slot = SlotAt(column, line);
+            Card card = new CardFactory(prefab).CreateCard(Design(name), slot.transform);
+            card.TypeOfCard = side;
+            card.ForcePlaceOnSlot(slot);
+            Do("wait 0.2");
+            return card;
+        }
+
+        protected void PullLever() => Do("click Table/Lever", "wait 12");
+    }
+}

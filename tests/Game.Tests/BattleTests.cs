@@ -1,0 +1,173 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class BattleTests : BattleTest
+    {
+        [Fact]
+        public void ABattleStartsWithAHandAndTheDemonsFirstCard()
+        {
+            Assert.Equal(5, Hand.CardsInHand.Count);
+            Card imp = SlotAt(1, 2).CurrentCard;
+            Assert.Equal("Imp", imp.Data.Data.cardName);
+            Assert.Equal(BattleManager.Type.Enemy, imp.TypeOfCard);
+            Assert.IsType<PreparationState>(Battle.CurrentState);
+            Do("show Table");
+            Assert.Contains("Lever [button]", Output.ToString());
+        }
+
+        [Fact]
+        public void MulliganSwapsOneCardOnceAndEscapeCancelsIt()
+        {
+            Card old = Hand.CardsInHand[0];
+            string oldDesign = old.Data.Data.DesignId;
+            Do("click Table/Mulligan Button", "wait 0.5");
+            Assert.NotNull(At("Mulligan Panel"));
+
+            Click(old);
+            Do("wait 1.5");
+
+            Assert.True(old == null);
+            Assert.Equal(5, Hand.CardsInHand.Count);
+            Assert.NotEqual(oldDesign, Hand.CardsInHand.Last().Data.Data.DesignId);
+            Assert.Null(At("Table/Mulligan Button"));
+            Assert.Null(At("Mulligan Panel"));
+
+            Start(global::Host.GameScene.Name);
+            Do("wait 2", "click Table/Mulligan Button", "wait 0.5", "key Escape", "wait 0.5");
+            Assert.False(Find<MulliganManager>().IsActive);
+            Assert.Null(At("Mulligan Panel"));
+            Assert.NotNull(At("Table/Mulligan Button"));
+        }
+
+        [Fact]
+        public void ACreatureIsPlayedOnAMarkedSlotForItsCostAndRefusedWithTooFewSouls()
+        {
+            Card ghoul = InHand("Ghoul");
+            Click(ghoul);
+            Do("wait 0.5");
+            Assert.All(Enumerable.Range(1, 3), c => Assert.True(SlotAt(c, 3).IsAvailable && SlotAt(c, 4).IsAvailable));
+            Assert.False(SlotAt(2, 2).IsAvailable);
+
+            Do("hover Board/Slot 1-3");
+            Assert.True(SlotAt(1, 2).CurrentCard.GetComponentInChildren<CardOutline>(true).OutlineVisible);
+            Do("click Board/Slot 1-3", "wait 1.5");
+
+            Assert.Same(ghoul, SlotAt(1, 3).CurrentCard);
+            Assert.Equal(19, PlayerSouls.CurrentHealth);
+
+            PlayerSouls.TakeDamage(17);
+            Play("Lancer", 2, 3);
+            Assert.Null(SlotAt(2, 3).CurrentCard);
+            Assert.Equal(2, PlayerSouls.CurrentHealth);
+            Assert.Contains(Log, line => line.StartsWith("Недостаточно здоровья"));
+        }
+
+        [Fact]
+        public void ASpellIsCastOnItsTargetInTheAutoBattle()
+        {
+            Card ghoul = Play("Ghoul", 1, 3);
+            ghoul.Damagable.TakeDamage(2);
+            Card mending = Play("Mending", 1, 3);
+            Assert.True(mending != null && mending.CurrentState == Card.State.Placed);
+
+            PullLever();
+
+            Assert.True(mending == null);
+            Assert.Equal(3, ghoul.Damagable.CurrentHealth);
+        }
+
+        [Fact]
+        public void APlacedCardZoomsOnTheTableAndBack()
+        {
+            Card ghoul = Play("Ghoul", 1, 3);
+            Do("key W", "wait 1");
+            string art = "Board/Slot 1-3/Card(Clone)/Visual/Artwork";
+            Assert.Equal("ghoul.table", At(art).GetComponent<UnityEngine.UI.Image>().sprite.name);
+
+            Click(ghoul);
+            Do("wait 0.5");
+            Assert.Equal("ghoul.hand", At(art).GetComponent<UnityEngine.UI.Image>().sprite.name);
+            Assert.True(ghoul.transform.localScale.x > 1.7f);
+
+            Click(ghoul);
+            Do("wait 0.5");
+            Assert.Equal("ghoul.table", At(art).GetComponent<UnityEngine.UI.Image>().sprite.name);
+            Assert.Equal(1f, ghoul.transform.localScale.x, 3);
+        }
+
+        [Fact]
+        public void TheLeverRunsTheAutoBattleKillsForABountyAndThenTheDemonPlays()
+        {
+            Card ghoul = Play("Ghoul", 1, 3);
+
+            PullLever();
+
+            Assert.Null(SlotAt(1, 2).CurrentCard);
+            Assert.Equal(3, ghoul.Damagable.CurrentHealth);
+            Assert.Equal(20, PlayerSouls.CurrentHealth);
+            Assert.Equal("Imp", SlotAt(2, 2).CurrentCard.Data.Data.cardName);
+            Assert.IsType<DrawChoiceState>(Battle.CurrentState);
+            Assert.False(At("Table/Lever").GetComponent<InteractableButton>().Interactable);
+        }
+
+        [Fact]
+        public void ThePostBattleDrawGivesACardOrSoulsAndTheNextTurnBegins()
+        {
+            PullLever();
+            Do("click Table/Take Card", "wait 2");
+            Assert.Equal(6, Hand.CardsInHand.Count);
+            Assert.Equal(2, Find<TurnManager>().TurnCount);
+            Assert.IsType<PreparationState>(Battle.CurrentState);
+
+            PlayerSouls.TakeDamage(5);
+            PullLever();
+            int souls = PlayerSouls.CurrentHealth;
+            Do("click Table/Take Souls", "wait 2");
+            Assert.Equal(souls + 3, PlayerSouls.CurrentHealth);
+            Assert.Equal(3, Find<TurnManager>().TurnCount);
+        }
+
+        [Fact]
+        public void TheDrawOfferConcedesTheBattleOrGoesOn()
+        {
+            bool conceded = false;
+            MapEvents.OnBattleConceded += () => conceded = true;
+            Serialized.Set(Find<TurnManager>(), "_concessionAfterTurn", 1);
+            PullLever();
+            Do("click Table/Take Card", "wait 2");
+            Do("click Choice Panel/Content/Choice_2", "wait 1");
+            Assert.False(conceded);
+            Assert.IsType<PreparationState>(Battle.CurrentState);
+
+            Start(global::Host.GameScene.Name);
+            Do("wait 2");
+            Serialized.Set(Find<TurnManager>(), "_concessionAfterTurn", 1);
+            PullLever();
+            Do("click Table/Take Card", "wait 2", "click Choice Panel/Content/Choice_1", "wait 1");
+            Assert.True(conceded);
+            Assert.Contains(Log, line => line.Contains("бой окончен, ничья"));
+        }
+
+        [Fact]
+        public void TheBattleIsWonOrLostWhenAHerosSoulsRunOut()
+        {
+            var column = At("Demon/Soul Column").transform;
+            float top = column.localPosition.y;
+            DemonSouls.TakeDamage(20);
+            Do("wait 1", "show Demon");
+            Assert.Contains("Souls [slider 0]", Output.ToString());
+            Assert.True(column.localPosition.y < top);
+            Assert.Contains(Log, line => line.Contains("бой окончен, победа"));
+
+            Start(global::Host.GameScene.Name);
+            Do("wait 2");
+            PlayerSouls.TakeDamage(20);
+            Do("wait 1");
+            Assert.Contains(Log, line => line.Contains("бой окончен, поражение"));
+            Assert.False(At("Table/Lever").GetComponent<InteractableButton>().Interactable);
+        }
+    }
+}
