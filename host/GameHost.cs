@@ -176,6 +176,7 @@ namespace Host
             foreach (var button in go.GetComponents<InteractableButton>()) details.Add(button.Interactable && button.enabled ? "button" : "button, not interactable");
             foreach (var image in go.GetComponents<Image>()) if (image.enabled && image.sprite != null) details.Add($"image {image.sprite.name}");
             foreach (var slider in go.GetComponents<Slider>()) details.Add(string.Format(CultureInfo.InvariantCulture, "slider {0:0.##}", slider.value));
+            foreach (var audio in go.GetComponents<AudioSource>()) if (audio.clip != null) details.Add($"audio {audio.clip.name}, {(audio.isPlaying ? "playing" : "stopped")}");
             foreach (var toggle in go.GetComponents<Toggle>()) details.Add(toggle.isOn ? "toggle on" : "toggle off");
             _output.WriteLine(new string(' ', depth * 2) + label + (details.Count > 0 ? " [" + string.Join("; ", details) + "]" : ""));
             foreach (var (child, childLabel) in Label(go.transform.children().Select(c => c.gameObject)))

@@ -15,7 +15,7 @@ namespace Host
     {
         public const int Columns = 3;
 
-        public static void Build()
+        public static void Build(InputActionAsset input)
         {
             // ── Cameras and input ──
             var mainCamera = Obj("Main Camera", null, typeof(Camera), typeof(CinemachineBrain));
@@ -28,12 +28,6 @@ namespace Host
                 .Set("_normalCameras", vcams)
                 .Set("_brain", mainCamera.GetComponent<CinemachineBrain>());
             Obj("EventSystem", null, typeof(EventSystem));
-            var input = Asset<InputActionAsset>("Controls");
-            var gameplay = new InputActionMap("Gameplay");
-            gameplay.actions.Add(new InputAction("Return", "S"));
-            gameplay.actions.Add(new InputAction("Forward", "W"));
-            gameplay.actions.Add(new InputAction("Escape", "Escape"));
-            input.actionMaps.Add(gameplay);
 
             // ── Heroes ──
             var player = Obj("Player");
@@ -132,6 +126,8 @@ namespace Host
             // ── HUD ──
             var hud = UiObj("HUD", null, typeof(Canvas));
             Add<DebugInfoDisplay>(hud).Set("_turnText", Text(hud.transform, "Turn")).Set("_moduleText", Text(hud.transform, "Module"));
+            Add<CursorInteractionDetector>(Obj("Cursor Detector"))
+                .Set("_interactiveLayerMask", (LayerMask)~0).Set("_slotLayerMask", (LayerMask)~0);
             var light = Obj("Soul Damage Light", null, typeof(Light));
             light.AddComponent<SoulDamagePreviewLight>();
         }

@@ -356,14 +356,17 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
         public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public bool isPlaying { get; private set; }
+        private bool _playing;
+        private float _startedAt;
+        /// <summary>Plays in real time; a clip that doesn't loop stops at its end.</summary>
+        public bool isPlaying => _playing && clip != null && (loop || Time.unscaledTime - _startedAt < clip.length);
         /// <summary>Stand-in: the one-shot clips played, in order.</summary>
         public List<AudioClip> PlayedOneShots { get; } = new List<AudioClip>();
-        public void Play() { isPlaying = clip != null; time = 0f; }
+        public void Play() { _playing = clip != null; _startedAt = Time.unscaledTime; time = 0f; }
         public void PlayDelayed(float delay) => Play();
-        public void Stop() => isPlaying = false;
-        public void Pause() => isPlaying = false;
-        public void UnPause() => isPlaying = clip != null;
+        public void Stop() => _playing = false;
+        public void Pause() { time = Time.unscaledTime - _startedAt; _playing = false; }
+        public void UnPause() { _playing = clip != null; _startedAt = Time.unscaledTime - time; }
         public void PlayOneShot(AudioClip c) { if (c != null) PlayedOneShots.Add(c); }
         public void PlayOneShot(AudioClip c, float volumeScale) => PlayOneShot(c);
     }

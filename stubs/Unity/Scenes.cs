@@ -42,6 +42,15 @@ namespace UnityEngine.EventSystems
         public GameObject currentSelectedGameObject { get; private set; }
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
         public bool IsPointerOverGameObject() => Pointer.Hovered != null && Pointer.Hovered.GetComponentInParent<UI.Graphic>() != null;
+
+        /// <summary>Arrow keys move the selected slider by a step, as Unity's navigation does.</summary>
+        private void Update()
+        {
+            var slider = currentSelectedGameObject != null ? currentSelectedGameObject.GetComponent<UI.Slider>() : null;
+            if (slider == null || !slider.IsInteractable()) return;
+            int direction = Input.IsDown("RightArrow") || Input.IsDown("Right") ? 1 : Input.IsDown("LeftArrow") || Input.IsDown("Left") ? -1 : 0;
+            if (direction != 0) slider.value += direction * (slider.wholeNumbers ? 1f : (slider.maxValue - slider.minValue) * 0.1f);
+        }
     }
 
     public class BaseEventData
@@ -74,6 +83,26 @@ namespace UnityEngine.EventSystems
         public RaycastResult pointerCurrentRaycast { get; set; }
         public Camera enterEventCamera => Camera.main;
         public Camera pressEventCamera => Camera.main;
+    }
+
+    public enum EventTriggerType { PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick }
+
+    /// <summary>Calls its entries' callbacks on the pointer events they name (scenes wire it to scripts).</summary>
+    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, IPointerClickHandler
+    {
+        [System.Serializable] public class TriggerEvent : Events.UnityEvent<BaseEventData> { }
+        [System.Serializable] public class Entry { public EventTriggerType eventID; public TriggerEvent callback = new TriggerEvent(); }
+        public System.Collections.Generic.List<Entry> triggers = new System.Collections.Generic.List<Entry>();
+
+        private void Execute(EventTriggerType id, BaseEventData data)
+        {
+            foreach (var entry in triggers) if (entry.eventID == id) entry.callback.Invoke(data);
+        }
+        public void OnPointerEnter(PointerEventData eventData) => Execute(EventTriggerType.PointerEnter, eventData);
+        public void OnPointerExit(PointerEventData eventData) => Execute(EventTriggerType.PointerExit, eventData);
+        public void OnPointerDown(PointerEventData eventData) => Execute(EventTriggerType.PointerDown, eventData);
+        public void OnPointerUp(PointerEventData eventData) => Execute(EventTriggerType.PointerUp, eventData);
+        public void OnPointerClick(PointerEventData eventData) => Execute(EventTriggerType.PointerClick, eventData);
     }
 
     public interface IEventSystemHandler { }

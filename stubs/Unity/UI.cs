@@ -207,7 +207,7 @@ namespace UnityEngine.UI
         public virtual void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
         public virtual void OnPointerEnter(PointerEventData eventData) { }
         public virtual void OnPointerExit(PointerEventData eventData) { }
-        public virtual void OnPointerDown(PointerEventData eventData) { }
+        public virtual void OnPointerDown(PointerEventData eventData) { if (IsInteractable()) Select(); }
         public virtual void OnPointerUp(PointerEventData eventData) { }
         public virtual void OnSelect(BaseEventData eventData) { }
         public virtual void OnDeselect(BaseEventData eventData) { }

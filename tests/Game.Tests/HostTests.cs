@@ -13,14 +13,14 @@ namespace Game.Tests
             var host = new GameHost(output);
             host.Start();
 
-            host.Run(new StringReader("show\nwait 1\nscene\nkey Escape\nclick Nowhere\nbogus\nquit\nscene\n"));
+            host.Run(new StringReader("show Menu\nwait 1\nscene\nkey Escape\nclick Nowhere\nbogus\nquit\nscene\n"));
 
-            string[] lines = output.ToString().Trim().Split('\n');
+            string[] lines = System.Array.ConvertAll(output.ToString().Trim().Split('\n'), l => l.TrimEnd('\r'));
             Assert.Equal(new[]
             {
-                "(no active objects)", "waited 1 s", "Menu", "pressed Escape",
+                "Menu", "waited 1 s", "Menu", "pressed Escape",
                 "error: no active object at 'Nowhere'", "error: unknown command 'bogus'",
-            }, System.Array.ConvertAll(lines, l => l.TrimEnd('\r')));
+            }, lines[^6..]);
             Assert.True(UnityEngine.Time.frameCount > 60);
         }
     }

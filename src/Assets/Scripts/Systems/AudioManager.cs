@@ -94,6 +94,7 @@ public class AudioManager : MonoBehaviour
 
     private void Start()
     {
+        if (Instance != this) return;
         ApplyInspectorSettings();
     }
 
