@@ -1,1 +1,2 @@
 global using Data;
+global using LimbaRun;

@@ -45,7 +45,7 @@ public sealed class RunContractManager : MonoBehaviour, IEventContractService
             return true;
         }
         // Burning soul acts on the currently active boss. A contract acquired at a Boss reward is intentionally deferred to the next boss.
-        bool activateOnAcquire = contract.Effect != RunContractEffect.None
+        bool activateOnAcquire = contract.Effect != RunContractEffect.SecondChance
             && contract.Effect != RunContractEffect.BurningSouls;
         _active.Add(new ActiveContract
         {

@@ -133,7 +133,8 @@ namespace Game.Tests
             deck.AddRunModifier(new CardRuntimeModifier { CardDesignId = "reaper", Stat = CardRuntimeStat.AbilityActivationsPerTurn, Delta = 1 });
             deck.AddCard(Design("Ghoul"));
             deck.RemoveCard(Design("Lancer"));
-            deck.ReplaceCardAt(0, Design("Mending"));
+            int drifter = deck.GetCardInstances().ToList().FindIndex(i => i.Design.cardName == "Drifter");
+            deck.ReplaceCardAt(drifter, Design("Mending"));
 
             var piles = Find<DiscardPileManager>();
             piles.ResetForNewBattle();
@@ -141,7 +142,8 @@ namespace Game.Tests
 
             Assert.Equal(8, drawn.Count);
             Assert.DoesNotContain(drawn, c => c.cardName == "Lancer");
-            Assert.All(drawn.Where(c => c.cardName == "Ghoul"), c => Assert.Equal(4, c.damage));
+            Assert.DoesNotContain(drawn, c => c.cardName == "Drifter");
+            Assert.Equal(new[] { 4, 4 }, drawn.Where(c => c.cardName == "Ghoul").Select(c => c.damage));
             Assert.Equal(0, drawn.Single(c => c.cardName == "Warden").damage);
             Assert.Equal(2, drawn.Single(c => c.cardName == "Reaper").tagTriggers.Count);
             Assert.Equal(2, drawn.Count(c => c.cardName == "Mending"));

@@ -117,7 +117,7 @@ public sealed class DialogueBattleBridge : MonoBehaviour, IDialogueContextProvid
 
     private void HandleCardPlayed(Card card)
     {
-        if (!_battleActive || _activePhase != DialogueActivePhase.PlayerActive || card == null || card.TypeOfCard != CardSide.Player)
+        if (!_battleActive || _activePhase != DialogueActivePhase.PlayerActive || card == null || card.TypeOfCard != BattleManager.Type.Player)
             return;
 
         MarkPlayerActivity();

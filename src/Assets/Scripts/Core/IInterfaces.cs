@@ -135,12 +135,12 @@ namespace Data
         DialoguePresentationMode PresentationMode { get; }
         
         public event System.Action<string> OnDialogueCompleted;
-        public event System.Action<DialogueLineData, DialogueContext> OnLineCompleted;
+        public event System.Action<global::DialogueLineData, global::DialogueContext> OnLineCompleted;
     }
 
     public interface IDialogueContextProvider
     {
-        void Enrich(DialogueContext context);
+        void Enrich(global::DialogueContext context);
     }
 
     public interface IRunManager

@@ -50,6 +50,9 @@ public static class MapEvents
     /// <summary>Локация пройдена.</summary>
     public static event UnityAction OnLocationComplete;
 
+    /// <summary>Карта локации сгенерирована.</summary>
+    public static event UnityAction<LocationMapData> OnMapGenerated;
+
     // ═══════════════════ Invokers ════════════════════════════════════════
 
     public static void InvokeBattleStarted(int battleIndex)
@@ -98,6 +101,8 @@ public static class MapEvents
     public static void InvokeNodeActiveChanged(string nodeId, bool active) => OnNodeActiveChanged?.Invoke(nodeId, active);
 
     public static void InvokeLocationComplete() => OnLocationComplete?.Invoke();
+
+    public static void InvokeMapGenerated(LocationMapData map) => OnMapGenerated?.Invoke(map);
 
     [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
     private static void ResetRuntimeState() => IsBattleActive = false;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using LimboRogue.Presentation;
 
 /// <summary>
 /// Тонкий оркестратор цикла Location Flow.

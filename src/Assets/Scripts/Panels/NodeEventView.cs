@@ -665,7 +665,7 @@ public sealed class NodeEventView : MonoBehaviour
             _primaryCardIndex = index;
             SetCardSelected(index, true,
                 _requiredCardSelections > 1
-                    ? CardSelectionHighlight.Incoming
+                    ? CardSelectionHighlight.Replacement
                     : CardSelectionHighlight.Neutral);
             _primaryCardSelected?.Invoke(index);
         }
@@ -868,7 +868,7 @@ public sealed class NodeEventView : MonoBehaviour
             if (demonGroup) _rewardDemonIndex = localIndex;
             else _rewardPlayerIndex = localIndex;
             SetCardSelected(cardIndex, true,
-                demonGroup ? CardSelectionHighlight.Incoming : CardSelectionHighlight.Replaced);
+                demonGroup ? CardSelectionHighlight.Replacement : CardSelectionHighlight.Replaced);
         }
         if (_completeButton != null)
             _completeButton.interactable = _rewardDemonIndex >= 0 && _rewardPlayerIndex >= 0;

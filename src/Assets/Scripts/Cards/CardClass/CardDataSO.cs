@@ -2,6 +2,13 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
+/// <summary>Категория дизайна карты для событий, меняющих дизайн.</summary>
+public enum CardDesignCategory
+{
+    Standard,
+    Unique
+}
+
 /// <summary>Вид карты.</summary>
 public enum CardType
 {
@@ -34,6 +41,9 @@ public class CardDataSO : ScriptableObject
     [Header("Rules")]
     public bool isPlayable = true;
     public bool removable = true;
+    [Tooltip("Дизайн можно копировать (Теневое зеркало).")]
+    public bool cloneable = true;
+    public CardDesignCategory designCategory;
     public SpellTargetType spellTargetType;
     public List<TagTriggerBinding> tagTriggers = new List<TagTriggerBinding>();
 
