@@ -15,8 +15,9 @@ namespace Host
     {
         public const int Columns = 3;
 
-        public static void Build(InputActionAsset input)
+        public static void Build(GameSceneRefs refs)
         {
+            InputActionAsset input = refs.Controls;
             // ── Cameras and input ──
             var mainCamera = Obj("Main Camera", null, typeof(Camera), typeof(CinemachineBrain));
             mainCamera.tag = "MainCamera";
@@ -26,6 +27,7 @@ namespace Host
             for (int i = 0; i < views.Length; i++) vcams[i] = Obj(views[i], cameras.transform).AddComponent<CinemachineCamera>();
             var cameraManager = Add<CameraManager>(Obj("Camera Manager"))
                 .Set("_normalCameras", vcams)
+                .Set("_candlesCamera", Obj("Candles Camera", cameras.transform).AddComponent<CinemachineCamera>())
                 .Set("_brain", mainCamera.GetComponent<CinemachineBrain>());
             Obj("EventSystem", null, typeof(EventSystem));
 
@@ -130,6 +132,24 @@ namespace Host
                 .Set("_interactiveLayerMask", (LayerMask)~0).Set("_slotLayerMask", (LayerMask)~0);
             var light = Obj("Soul Damage Light", null, typeof(Light));
             light.AddComponent<SoulDamagePreviewLight>();
+
+            refs.MainCamera = mainCamera;
+            refs.CameraManager = cameraManager;
+            refs.PlayerHealth = playerHealth;
+            refs.DemonHealth = demonHealth;
+            refs.Demon = demon;
+            refs.Hand = handManager;
+            refs.Deck = deckManager;
+            refs.Turns = turnManager;
+            refs.Lever = leverPresentation;
+            refs.CardPrefab = cardPrefab;
+            refs.Session = Add<BattleSessionController>(Obj("Session", battle.transform))
+                .Set("_slotsMap", slotsMap).Set("_handManager", handManager).Set("_selectionManager", selection)
+                .Set("_mulliganManager", mulligan).Set("_autoBattleManager", autoBattle).Set("_turnManager", turnManager)
+                .Set("_battleStateMachine", stateMachine).Set("_discardPileManager", discard)
+                .Set("_botManager", battle.transform.Find("Demon Brain").GetComponent<BotManager>())
+                .Set("_cameraManager", cameraManager);
+            refs.BattleObjects.AddRange(new[] { hand, board, table, waitPosition });
         }
 
         private static void SoulsDisplay(Transform hero)

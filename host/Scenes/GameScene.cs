@@ -4,19 +4,23 @@ using static Host.SceneKit;
 
 namespace Host
 {
-    /// <summary>The "MapDialogueSystems_Sandbox" scene.</summary>
+    /// <summary>The "MapDialogueSystems_Sandbox" scene: pause menu, battle, dialogue, run, node events and the location's map.</summary>
     public static class GameScene
     {
         public const string Name = "MapDialogueSystems_Sandbox";
 
         public static void Build()
         {
-            var controls = CommonUi.Controls();
+            var refs = new GameSceneRefs { Controls = CommonUi.Controls() };
             CommonUi.Audio();
             CommonUi.Cursor();
-            CommonUi.SceneMusic("battle-theme");
-            PauseMenu(controls);
-            BattleScene.Build(controls);
+            CommonUi.SceneMusic("limbo-theme");
+            PauseMenu(refs.Controls);
+            BattleScene.Build(refs);
+            DialogueScene.Build(refs);
+            LocationScene.BuildRun(refs);
+            NodeEventScene.Build(refs);
+            LocationScene.BuildFlow(refs);
         }
 
         /// <summary>The pause menu (Continue, Restart, Settings, Main menu, Exit) on "Gameplay/Escape".</summary>

@@ -51,6 +51,10 @@ namespace Host
             return asset;
         }
 
+        /// <summary>An instance of a [Serializable] class nested in OWNER (private ones included), as a scene file holds it.</summary>
+        public static object Nested(Type owner, string name) =>
+            Activator.CreateInstance(owner.GetNestedType(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public), true);
+
         /// <summary>Blank art placeholder with a name.</summary>
         public static Sprite Art(string name) => Sprite.Blank(name);
     }

@@ -7,10 +7,28 @@ namespace Game.Tests
     /// <summary>A battle in the game scene, started as the scene starts it.</summary>
     public abstract class BattleTest : GameTest
     {
+        public const string Nodes = "Map/Map Card/Scroll/Viewport/Content/Nodes/";
+
         protected BattleTest()
         {
+            StartBattle();
+        }
+
+        /// <summary>Starts the game scene and enters the map's first battle, as a player does.</summary>
+        protected void StartBattle()
+        {
             Start(GameScene.Name);
-            Do("wait 2");
+            ToMap();
+            Do($"click {Nodes}b1", "wait 2");
+        }
+
+        /// <summary>Waits (clicking through the demon's lines) until the location's map is shown.</summary>
+        protected void ToMap()
+        {
+            var flow = Find<LocationFlowController>();
+            for (int i = 0; i < 60 && flow.CurrentState != LocationFlowState.Map; i++)
+                Do("wait 0.5");
+            Do("wait 1");
         }
 
         protected static HandManager Hand => Find<HandManager>();

@@ -35,8 +35,8 @@ namespace Game.Tests
             Assert.Null(At("Table/Mulligan Button"));
             Assert.Null(At("Mulligan Panel"));
 
-            Start(global::Host.GameScene.Name);
-            Do("wait 2", "click Table/Mulligan Button", "wait 0.5", "key Escape", "wait 0.5");
+            StartBattle();
+            Do("click Table/Mulligan Button", "wait 0.5", "key Escape", "wait 0.5");
             Assert.False(Find<MulliganManager>().IsActive);
             Assert.Null(At("Mulligan Panel"));
             Assert.NotNull(At("Table/Mulligan Button"));
@@ -142,8 +142,7 @@ namespace Game.Tests
             Assert.False(conceded);
             Assert.IsType<PreparationState>(Battle.CurrentState);
 
-            Start(global::Host.GameScene.Name);
-            Do("wait 2");
+            StartBattle();
             Serialized.Set(Find<TurnManager>(), "_concessionAfterTurn", 1);
             PullLever();
             Do("click Table/Take Card", "wait 2", "click Choice Panel/Content/Choice_1", "wait 1");
@@ -162,12 +161,11 @@ namespace Game.Tests
             Assert.True(column.localPosition.y < top);
             Assert.Contains(Log, line => line.Contains("бой окончен, победа"));
 
-            Start(global::Host.GameScene.Name);
-            Do("wait 2");
+            StartBattle();
             PlayerSouls.TakeDamage(20);
             Do("wait 1");
             Assert.Contains(Log, line => line.Contains("бой окончен, поражение"));
-            Assert.False(At("Table/Lever").GetComponent<InteractableButton>().Interactable);
+            Assert.Null(Battle.CurrentState);
         }
     }
 }

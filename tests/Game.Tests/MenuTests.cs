@@ -100,7 +100,7 @@ namespace Game.Tests
             Assert.Contains(At("AudioManager/SFX").GetComponents<AudioSource>(), s => s.clip?.name == "ui-click" && s.isPlaying);
 
             Do("wait 1", $"click {Buttons}AdventureBTN", "wait 3", "show AudioManager");
-            Assert.Contains("Music [audio battle-theme, playing]", Output.ToString());
+            Assert.Contains("Music [audio limbo-theme, playing]", Output.ToString());
             Assert.Single(Object.FindObjectsByType<AudioManager>(FindObjectsSortMode.None));
         }
 

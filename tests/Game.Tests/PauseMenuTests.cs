@@ -38,8 +38,8 @@ namespace Game.Tests
             Assert.EndsWith("Menu", Output.ToString().Trim());
             Assert.False(GamePauseEvents.IsPaused);
 
-            Start(global::Host.GameScene.Name);
-            Do("wait 1", "key Escape", $"click {Menu}/Buttons/ExitButton");
+            StartBattle();
+            Do("key Escape", $"click {Menu}/Buttons/ExitButton");
             Assert.True(Host.QuitRequested);
         }
 
