@@ -121,7 +121,7 @@ namespace Host
             var panel = choicePanel.AddComponent<PlayerChoicePanel>()
                 .Set("_contentRoot", (RectTransform)content.transform).Set("_optionPrefab", OptionPrefab());
             choicePanel.SetActive(false);
-            Add<BattleConcessionController>(Obj("Concession", battle.transform))
+            refs.Concession = Add<BattleConcessionController>(Obj("Concession", battle.transform))
                 .Set("_turnManager", turnManager).Set("_cameraManager", cameraManager)
                 .Set("_handManager", handManager).Set("_playerChoiceView", panel);
 

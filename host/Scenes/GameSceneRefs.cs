@@ -19,6 +19,9 @@ namespace Host
         public LeverController Lever;
         public GameObject CardPrefab;
         public BattleSessionController Session;
+        public BattleConcessionController Concession;
+        /// <summary>The run contracts that events hand out: second chance, burning souls, soul trial, soul bag.</summary>
+        public RunContractSO SecondChance, BurningSouls, SoulTrial, SoulBag;
         /// <summary>Shown in battle, hidden on the map (SceneTransitionController).</summary>
         public readonly List<GameObject> BattleObjects = new List<GameObject>();
         public DialogueManager Dialogue;

@@ -21,6 +21,14 @@ namespace Host
         /// <summary>Run state: sinfulness with its flames, the contracts with their panel and table trigger, the camera hint.</summary>
         public static void BuildRun(GameSceneRefs refs)
         {
+            refs.SecondChance = Contract("second_chance", "Второй шанс", RunContractEffect.SecondChance,
+                "Когда забег должен закончиться, вернуть одну Греховность.", worksOnBossLoss: true);
+            refs.BurningSouls = Contract("burning_souls", "Горящие души", RunContractEffect.BurningSouls,
+                "В бою с боссом каждый ход стоит душу; победа приносит награду.");
+            refs.SoulTrial = Contract("soul_trial", "Испытание душ", RunContractEffect.None,
+                "Бои начинаются с 8 душами; каждый бой добавляет одну, до 12.", 8, 1, 12);
+            refs.SoulBag = Contract("soul_bag", "Мешок душ", RunContractEffect.SoulBag,
+                "Бои начинаются с 24 душами; каждый бой отнимает две, до 16.", 24, -2, 16);
             refs.Run = Obj("Run").AddComponent<RunManager>();
             refs.Contracts = Obj("Contracts").AddComponent<RunContractManager>()
                 .Set("_player", refs.PlayerHealth).Set("_baseStartingSouls", 20);
