@@ -1,2 +1,3 @@
 global using Data;
 global using LimbaRun;
+global using Emotion = Data.DialogueEmotion;

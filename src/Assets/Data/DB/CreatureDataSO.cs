@@ -2,26 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>Эмоция портрета существа.</summary>
-public enum Emotion
-{
-    Neutral,
-    Calm,
-    Mocking,
-    Angry,
-    Friendly,
-    Threatening,
-    Flirty,
-    Sarcastic,
-    MouthStatic,
-    Thoughtful,
-    Happy,
-    Gloom,
-    Flattered,
-    Amazed,
-    Mad
-}
-
 /// <summary>Портрет существа для одной эмоции.</summary>
 [Serializable]
 public class CreatureAvatar
