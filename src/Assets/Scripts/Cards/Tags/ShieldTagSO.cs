@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>Даёт броню союзникам, пока карта-источник жива.</summary>
@@ -14,7 +13,7 @@ public class ShieldTagSO : TagSO
             return;
 
         int amount = value > 0 ? value : _armorAmount;
-        foreach (Card card in ResolveTargets(target, slot, slotService))
+        foreach (Card card in ResolveTargets(_target, target, slot, slotService, c => true))
         {
             if (card != null && card.Damagable != null)
                 card.Damagable.AddArmorFromSource(target, amount);
@@ -48,33 +47,5 @@ public class ShieldTagSO : TagSO
                 card.Damagable.AddArmorFromSource(source, value > 0 ? value : shield._armorAmount);
             }
         }
-    }
-
-    private List<Card> ResolveTargets(Card owner, Slot slot, ISlotService slotService)
-    {
-        var targets = new List<Card>();
-        switch (_target)
-        {
-            case ShieldTarget.Self:
-            case ShieldTarget.Owner:
-                targets.Add(owner);
-                break;
-            case ShieldTarget.Target:
-                targets.Add(slot != null && slot.CurrentCard != null ? slot.CurrentCard : owner);
-                break;
-            case ShieldTarget.ColumnAlly:
-                if (slot != null)
-                    targets.AddRange(slotService.GetAlliesInColumn(slotService.GetColumnNumber(slot), owner.TypeOfCard).FindAll(c => c != owner));
-                break;
-            case ShieldTarget.AllAllies:
-                targets.AddRange(slotService.GetAllies(owner.TypeOfCard).FindAll(c => c != owner));
-                break;
-            case ShieldTarget.RandomAlly:
-                List<Card> allies = slotService.GetAllies(owner.TypeOfCard).FindAll(c => c != owner);
-                if (allies.Count > 0)
-                    targets.Add(allies[Random.Range(0, allies.Count)]);
-                break;
-        }
-        return targets;
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
@@ -17,6 +18,38 @@ public class TagSO : ScriptableObject
 
     /// <summary>False отменяет атаку карты.</summary>
     public virtual bool OnBeforeAttack(Card attacker, int value) => true;
+
+    /// <summary>
+    /// Цели по виду (значения HealTarget/ShieldTarget совпадают по именам): владелец, карта на слоте,
+    /// союзники колонки, все союзники или один случайный из подходящих.
+    /// </summary>
+    protected static List<Card> ResolveTargets(Enum target, Card owner, Slot slot, ISlotService slotService, Predicate<Card> randomAllyFilter)
+    {
+        var targets = new List<Card>();
+        switch (target.ToString())
+        {
+            case "Self":
+            case "Owner":
+                targets.Add(owner);
+                break;
+            case "Target":
+                targets.Add(slot != null && slot.CurrentCard != null ? slot.CurrentCard : owner);
+                break;
+            case "ColumnAlly":
+                if (slot != null)
+                    targets.AddRange(slotService.GetAlliesInColumn(slotService.GetColumnNumber(slot), owner.TypeOfCard).FindAll(c => c != owner));
+                break;
+            case "AllAllies":
+                targets.AddRange(slotService.GetAllies(owner.TypeOfCard).FindAll(c => c != owner));
+                break;
+            case "RandomAlly":
+                List<Card> allies = slotService.GetAllies(owner.TypeOfCard).FindAll(c => c != owner && randomAllyFilter(c));
+                if (allies.Count > 0)
+                    targets.Add(allies[UnityEngine.Random.Range(0, allies.Count)]);
+                break;
+        }
+        return targets;
+    }
 }
 
 /// <summary>Откуда берётся значение тега.</summary>
