@@ -8,18 +8,22 @@ namespace Game.Tests
     public abstract class BattleTest : GameTest
     {
         public const string Nodes = "Map/Map Card/Scroll/Viewport/Content/Nodes/";
+        /// <summary>The demon's speech bubble, shown while a line is up.</summary>
+        public const string Bubble = "Dialogue/DialogueBubble_limba/Bubble";
 
-        protected BattleTest()
+        protected BattleTest() : this(true) { }
+
+        protected BattleTest(bool startBattle)
         {
-            StartBattle();
+            if (startBattle) StartBattle();
         }
 
-        /// <summary>Starts the game scene and enters the map's first battle, as a player does.</summary>
+        /// <summary>Starts the game scene and enters the map's first battle, as a player does: the intro leaves the camera on the demon, so the player looks down at the hand.</summary>
         protected void StartBattle()
         {
             Start(GameScene.Name);
             ToMap();
-            Do($"click {Nodes}b1", "wait 2");
+            Do($"click {Nodes}b1", "wait 2", "key S");
         }
 
         /// <summary>Waits (clicking through the demon's lines) until the location's map is shown.</summary>
@@ -27,8 +31,18 @@ namespace Game.Tests
         {
             var flow = Find<LocationFlowController>();
             for (int i = 0; i < 60 && flow.CurrentState != LocationFlowState.Map; i++)
+            {
+                SkipLines();
                 Do("wait 0.5");
+            }
             Do("wait 1");
+        }
+
+        /// <summary>Clicks the demon's bubble until its lines are done: the first click shows a line whole, the next goes on.</summary>
+        protected void SkipLines()
+        {
+            for (int i = 0; i < 20 && At(Bubble) != null; i++)
+                Do("click " + Bubble, "wait 0.2");
         }
 
         protected static HandManager Hand => Find<HandManager>();

@@ -138,6 +138,7 @@ namespace Game.Tests
             Serialized.Set(Find<TurnManager>(), "_concessionAfterTurn", 1);
             PullLever();
             Do("click Table/Take Card", "wait 2");
+            SkipLines(); // the demon offers the draw
             Do("click Choice Panel/Content/Choice_2", "wait 1");
             Assert.False(conceded);
             Assert.IsType<PreparationState>(Battle.CurrentState);
@@ -145,7 +146,9 @@ namespace Game.Tests
             StartBattle();
             Serialized.Set(Find<TurnManager>(), "_concessionAfterTurn", 1);
             PullLever();
-            Do("click Table/Take Card", "wait 2", "click Choice Panel/Content/Choice_1", "wait 1");
+            Do("click Table/Take Card", "wait 2");
+            SkipLines();
+            Do("click Choice Panel/Content/Choice_1", "wait 1");
             Assert.True(conceded);
             Assert.Contains(Log, line => line.Contains("бой окончен, ничья"));
         }

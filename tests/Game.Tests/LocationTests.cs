@@ -6,18 +6,28 @@ using Xunit;
 namespace Game.Tests
 {
     /// <summary>The location flow, from the map's first battle (BattleTest enters it).</summary>
-    public class LocationTests : BattleTest
+    public class LocationTests : NodeEventTest
     {
-        private static MapController Map => Find<MapController>();
-        private static LocationFlowController Flow => Find<LocationFlowController>();
-        private static RunManager Run => Find<RunManager>();
+        public LocationTests() => StartBattle();
+
         private static NodeState StateOf(string id) => Map.CurrentMap.FindNode(id).State;
 
+        /// <summary>Wins the battle on the table and takes its reward.</summary>
         private void WinBattle()
         {
             DemonSouls.TakeDamage(100);
-            Do("wait 2");
+            WaitFor(() => OnMap || Cards.Length > 0);
+            TakeReward();
             ToMap();
+        }
+
+        /// <summary>Declines the event, or gives the riddle's right answer, and waits for the map.</summary>
+        private void PassEvent()
+        {
+            WaitFor(() => OnMap || At(View + "/Decline") != null || Options.Length > 0);
+            if (At(View + "/Decline") != null) Do($"click {View}/Decline");
+            else if (Options.Length > 0) Click(Options.FirstOrDefault(o => o.GetComponentInChildren<TMPro.TMP_Text>().text == "Пустота") ?? Options[0]);
+            WaitFor(() => OnMap);
         }
 
         private void LoseBattle()
@@ -44,16 +54,18 @@ namespace Game.Tests
             string Layout() => string.Join(";", Map.CurrentMap.Nodes.Select(n => $"{n.Id}:{n.Type}:{n.X}:{n.Y}"))
                 + string.Join(";", Map.CurrentMap.Sections.SelectMany(s => s.AssignedEventIds));
             Assert.Contains(Log, line => line.Contains("[LocationFlow] Локация: Лимб (seed=7"));
+            Assert.Contains(Log, line => line.Contains("[SceneTransition] -> Location Intro"));
             Assert.Null(At(Nodes + "b1"));
 
             Start(global::Host.GameScene.Name);
-            string first = Layout();
             ToMap();
+            string first = Layout();
             Do("show AudioManager");
             Assert.Contains("Music [audio limbo-theme, playing]", Output.ToString());
             Assert.NotNull(At(Nodes + "boss"));
 
             Start(global::Host.GameScene.Name);
+            ToMap();
             Assert.Equal(first, Layout());
             Assert.NotEqual(first, string.Join(";", new LocationMapGenerator(ScriptableObject.CreateInstance<MapConfigSO>(), null)
                 .Generate(8, true).Nodes.Select(n => $"{n.Id}:{n.Type}:{n.X}:{n.Y}")));
@@ -86,17 +98,14 @@ namespace Game.Tests
             {
                 MapNodeData next = Map.CurrentMap.Nodes.First(n => n.State == NodeState.AVAILABLE);
                 Do($"click {Nodes}{next.Id}", "wait 2");
-                if (next.Type == NodeType.BATTLE || next.Type == NodeType.BOSS)
+                if (next.Type == NodeType.BOSS)
                 {
                     DemonSouls.TakeDamage(100);
-                    Do("wait 3");
-                    if (next.Type != NodeType.BOSS) ToMap();
+                    WaitFor(() => Cards.Length > 0 || Flow.CurrentState == LocationFlowState.LocationComplete);
+                    TakeReward();
                 }
-                else
-                {
-                    MapEvents.InvokeEventCompleted(next.Id);
-                    ToMap();
-                }
+                else if (next.Type == NodeType.BATTLE) WinBattle();
+                else PassEvent();
             }
 
             Assert.Equal(LocationFlowState.LocationComplete, Flow.CurrentState);
@@ -128,8 +137,7 @@ namespace Game.Tests
                 MapNodeData next = Map.CurrentMap.Nodes.First(n => n.State == NodeState.AVAILABLE);
                 Do($"click {Nodes}{next.Id}", "wait 2");
                 if (next.Type == NodeType.BATTLE) return;
-                MapEvents.InvokeEventCompleted(next.Id);
-                ToMap();
+                PassEvent();
             }
         }
 
@@ -150,7 +158,9 @@ namespace Game.Tests
         {
             Serialized.Set(Find<TurnManager>(), "_concessionAfterTurn", 1);
             PullLever();
-            Do("click Table/Take Card", "wait 2", "click Choice Panel/Content/Choice_1", "wait 1");
+            Do("click Table/Take Card", "wait 2");
+            SkipLines();
+            Do("click Choice Panel/Content/Choice_1", "wait 1");
             ToMap();
             Assert.Equal(2, Run.CurrentSinfulness);
             Assert.Equal(LocationFlowState.Map, Flow.CurrentState);
@@ -168,8 +178,7 @@ namespace Game.Tests
             Assert.Equal(node.Id, requested);
             Assert.Equal(LocationFlowState.NodeContent, Flow.CurrentState);
 
-            MapEvents.InvokeEventCompleted(node.Id);
-            ToMap();
+            PassEvent();
             Assert.Equal(NodeState.COMPLETED, StateOf(node.Id));
             Assert.Equal(NodeState.AVAILABLE, StateOf("b2"));
         }

@@ -146,7 +146,7 @@ public sealed class DialogueBattleBridge : MonoBehaviour, IDialogueContextProvid
         DialogueContext context = new() { TriggerType = DialogueTriggerType.CardDamaged };
         AddCardPayload(context, card, "card");
         context.Payload.Add(new DialoguePayloadEntry { Key = "healthChange.amount", Value = Mathf.Abs(healthDelta).ToString() });
-        context.Payload.Add(new DialoguePayloadEntry { Key = "healthChange.type", Value = healthDelta >= 0 ? "damage" : "heal" });
+        context.Payload.Add(new DialoguePayloadEntry { Key = "healthChange.type", Value = healthDelta < 0 ? "damage" : "heal" });
         DialogueEvents.Raise(context);
     }
 

@@ -217,8 +217,11 @@ public sealed class NodeEventView : MonoBehaviour
         HideChoiceButtons();
         if (_hideDeclineWhenShowingChoices && _declineButton != null)
             _declineButton.gameObject.SetActive(false);
+        // Выбор срабатывает один раз: повторный клик во время реплики не применяет его снова.
+        _actionConsumed = false;
+        Action<int> choose = index => ConsumeAction(() => selected?.Invoke(index));
 
-        if (_worldChoiceView != null && _worldChoiceView.TryShowChoices(labels, interactable, selected))
+        if (_worldChoiceView != null && _worldChoiceView.TryShowChoices(labels, interactable, choose))
         {
             SetContentLayoutEnabled(false);
             return;
@@ -233,7 +236,7 @@ public sealed class NodeEventView : MonoBehaviour
                 int choiceIndex = i;
                 NodeEventOptionChoiceView option = Instantiate(_activeOptionChoicePrefab, _contentRoot);
                 bool allowed = interactable == null || i >= interactable.Count || interactable[i];
-                option.Bind(labels[i], allowed, () => selected?.Invoke(choiceIndex));
+                option.Bind(labels[i], allowed, () => choose(choiceIndex));
                 _spawnedOptions.Add(option);
             }
             return;
@@ -248,7 +251,7 @@ public sealed class NodeEventView : MonoBehaviour
             button.gameObject.SetActive(true);
             button.interactable = interactable == null || i >= interactable.Count || interactable[i];
             button.onClick.RemoveAllListeners();
-            button.onClick.AddListener(() => selected?.Invoke(choiceIndex));
+            button.onClick.AddListener(() => choose(choiceIndex));
         }
     }
 

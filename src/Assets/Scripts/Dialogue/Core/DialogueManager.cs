@@ -248,6 +248,13 @@ public class DialogueManager : MonoBehaviour, IDialogueSystem
             return;
         }
 
+        if (_view == null || !_view.isActiveAndEnabled)
+        {
+            Debug.LogWarning($"[Dialogue] Нет пузыря для реплики '{dialogueId}', она пропущена.");
+            OnDialogueCompleted?.Invoke(dialogueId);
+            return;
+        }
+
         Submit(new DialogueManager.DialogueRequest
         {
             Line = line,
@@ -265,6 +272,7 @@ public class DialogueManager : MonoBehaviour, IDialogueSystem
 
     public void ResetRunMemory()
     {
+        List<DialogueManager.DialogueRequest> dropped = new List<DialogueManager.DialogueRequest>(_queue) { _active };
         _isEventNodeActive = false;
         _waitingForAnimationExit = false;
         _queue.Clear();
@@ -285,6 +293,7 @@ public class DialogueManager : MonoBehaviour, IDialogueSystem
         {
             StopCoroutine(_animationExitTimeoutRoutine);
         }
+        CompleteDropped(dropped);
     }
 
     // ------------------------------------------------------------------ //
@@ -446,6 +455,7 @@ public class DialogueManager : MonoBehaviour, IDialogueSystem
 
     private void HandleDemonSetup(string demonId)
     {
+        DialogueManager.DialogueRequest dropped = _active;
         _waitingForAnimationExit = false;
         DialogueEvents.StopPresentation();
         DialogueEvents.RequestMouthMovement(false);
@@ -460,6 +470,7 @@ public class DialogueManager : MonoBehaviour, IDialogueSystem
         _activeDemonId = string.IsNullOrWhiteSpace(demonId) ? _fallbackDemonId : demonId;
         CreateBubbleForDemon(_activeDemonId);
         ForceClearWaitingState();
+        CompleteDropped(new[] { dropped });
     }
 
     private void HandleLocationStarted(string locationId)
@@ -603,8 +614,10 @@ public class DialogueManager : MonoBehaviour, IDialogueSystem
             return _active != null
                    && IsStaleForFlow(_active.Context, discardAllHints);
         }
+        List<DialogueManager.DialogueRequest> dropped = new List<DialogueManager.DialogueRequest>();
         if (ActiveIsStale())
         {
+            dropped.Add(_active);
             _waitingForAnimationExit = !string.IsNullOrWhiteSpace(_active.Line.ExitAnimationId);
             _view?.HideImmediate();
             _waitingForAnimationExit &= DialogueEvents.StopPresentation();
@@ -628,6 +641,10 @@ public class DialogueManager : MonoBehaviour, IDialogueSystem
                 {
                     retained.Add(request);
                 }
+                else
+                {
+                    dropped.Add(request);
+                }
             }
 
             foreach (DialogueManager.DialogueRequest request in retained)
@@ -636,6 +653,7 @@ public class DialogueManager : MonoBehaviour, IDialogueSystem
             }
         }
 
+        CompleteDropped(dropped);
         if (_active == null)
         {
             PlayNext();
@@ -850,6 +868,10 @@ public class DialogueManager : MonoBehaviour, IDialogueSystem
             {
                 Enqueue(previous);
             }
+            else
+            {
+                CompleteDropped(new[] { previous });
+            }
 
             if (_waitingForAnimationExit)
             {
@@ -882,6 +904,7 @@ public class DialogueManager : MonoBehaviour, IDialogueSystem
 
         if (ContainsEquivalentQueuedRequest(request))
         {
+            CompleteDropped(new[] { request });
             return;
         }
 
@@ -1518,6 +1541,18 @@ public class DialogueManager : MonoBehaviour, IDialogueSystem
             Debug.Log($"[Dialogue] {message}");
         }
     }
+    /// <summary>Отброшенная реплика, запущенная по id, всё равно сообщает о завершении: иначе её поток ждёт вечно.</summary>
+    private void CompleteDropped(IEnumerable<DialogueManager.DialogueRequest> requests)
+    {
+        foreach (DialogueManager.DialogueRequest request in requests)
+        {
+            if (!string.IsNullOrEmpty(request?.ContractDialogueId))
+            {
+                OnDialogueCompleted?.Invoke(request.ContractDialogueId);
+            }
+        }
+    }
+
     private void ForceClearWaitingState()
     {
         _waitingForAnimationExit = false;
