@@ -154,6 +154,18 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheNextBattleFromTheMapStartsWithTheSoulsItsContractsSet()
+        {
+            var trial = Contract("soul_trial", "Испытание душ", RunContractEffect.None, "Бои с 8 душами.");
+            Serialized.Set(trial, "_initialSouls", 8);
+            Find<RunContractManager>().Acquire(trial);
+            WinBattle();
+            StartNextBattle();
+            Assert.Equal(8, PlayerSouls.CurrentHealth);
+            Assert.Equal(20, DemonSouls.CurrentHealth);
+        }
+
+        [Fact]
         public void AConcededBattleReturnsToTheMapWithNoLoss()
         {
             Serialized.Set(Find<TurnManager>(), "_concessionAfterTurn", 1);
