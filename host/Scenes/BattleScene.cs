@@ -133,14 +133,12 @@ namespace Host
             var light = Obj("Soul Damage Light", null, typeof(Light));
             light.AddComponent<SoulDamagePreviewLight>();
 
-            refs.MainCamera = mainCamera;
             refs.CameraManager = cameraManager;
             refs.PlayerHealth = playerHealth;
             refs.DemonHealth = demonHealth;
             refs.Demon = demon;
             refs.Hand = handManager;
             refs.Deck = deckManager;
-            refs.Turns = turnManager;
             refs.Lever = leverPresentation;
             refs.CardPrefab = cardPrefab;
             refs.Session = Add<BattleSessionController>(Obj("Session", battle.transform))

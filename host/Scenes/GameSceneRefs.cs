@@ -8,14 +8,12 @@ namespace Host
     public sealed class GameSceneRefs
     {
         public InputActionAsset Controls;
-        public GameObject MainCamera;
         public CameraManager CameraManager;
         public UnitDamagable PlayerHealth;
         public UnitDamagable DemonHealth;
         public GameObject Demon;
         public HandManager Hand;
         public DeckManager Deck;
-        public TurnManager Turns;
         public LeverController Lever;
         public GameObject CardPrefab;
         public BattleSessionController Session;
@@ -28,7 +26,6 @@ namespace Host
         public RunManager Run;
         public RunContractManager Contracts;
         public WinBattleEvent WinBattle;
-        public LimbaRun.NodeEventSystem NodeEvents;
         /// <summary>The map's event pool; the node-event part fills it with one MapEventDef per event.</summary>
         public EventPoolSO EventPool;
     }

@@ -66,7 +66,7 @@ namespace Host
                     .Set("_displayName", definition.DisplayName).Set("_category", definition.Category).Set("_runtimeDefinition", definition));
             refs.EventPool = Asset<EventPoolSO>("Event Pool").Set("_events", pool.ToArray());
 
-            refs.NodeEvents = Obj("Node Events").AddComponent<LimbaRun.NodeEventSystem>()
+            Obj("Node Events").AddComponent<LimbaRun.NodeEventSystem>()
                 .Set("_database", Asset<NodeEventDatabaseSO>("Node Event Database").Set("_events", events))
                 .Set("_deckManager", refs.Deck).Set("_contractManager", refs.Contracts)
                 .Set("_dialogueSystemRef", refs.Dialogue).Set("_view", view);
