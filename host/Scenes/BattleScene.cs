@@ -91,6 +91,10 @@ namespace Host
                 .Set("_autoBattleManager", autoBattle).Set("_botDamagable", demonHealth)
                 .Set("_modulesIntensity1", modules[0]).Set("_modulesIntensity2", modules[1]).Set("_modulesIntensity3", modules[2]);
             Add<RewardManager>(Obj("Rewards", battle.transform)).Set("_playerDamagable", playerHealth).Set("_enemyDamagable", demonHealth);
+            Add<ContractManager>(Obj("Contract Cards", battle.transform))
+                .Set("_playerDamagable", playerHealth).Set("_enemyDamagable", demonHealth).Set("_cardPrefab", cardPrefab)
+                .Set("_contractCardData", BattleContent.Card("contract", "Contract", CardType.Landscape, 0, 0, 2, "Души тому, кто его заберёт."))
+                .Set("_spawnAnimationDuration", 0.2f); // the dead card, which runs this, is destroyed 0.5 s after its death
 
             // ── Table buttons: lever, mulligan, post-battle draw ──
             var table = Obj("Table");
@@ -174,7 +178,7 @@ namespace Host
         public static GameObject CardPrefab()
         {
             var root = Obj("Card", null, typeof(BoxCollider));
-            var data = root.AddComponent<CardData>();
+            var data = root.AddComponent<CardData>().Set("_bounty", 2); // the contract takes one, the killer gets the rest
             var health = root.AddComponent<CardDamagable>();
             var card = root.AddComponent<Card>().Set("_cardData", data).Set("_damagable", health);
             var visual = UiObj("Visual", root.transform, typeof(Canvas));

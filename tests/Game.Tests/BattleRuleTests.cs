@@ -18,6 +18,7 @@ namespace Game.Tests
         [Fact]
         public void TargetsFollowTheRowRules()
         {
+            ContractManager.Instance.SetActive(false); // the rules alone: a kill leaves no contract card in the way
             Card back = Spawn("Ghoul", Side.Player, 2, 4);
             Card enemyBack = Spawn("Ghoul", Side.Enemy, 2, 1);
             Card enemyFront = Spawn("Drifter", Side.Enemy, 2, 2);
@@ -41,6 +42,7 @@ namespace Game.Tests
         [Fact]
         public void PiercingAttackAllAndMultipleAttacksDealTheirDamage()
         {
+            ContractManager.Instance.SetActive(false); // the rules alone: a kill leaves no contract card in the way
             Card drifter = Spawn("Drifter", Side.Enemy, 3, 2);
             Card ghoul = Spawn("Ghoul", Side.Enemy, 3, 1);
             Card lancer = Spawn("Lancer", Side.Player, 3, 3);

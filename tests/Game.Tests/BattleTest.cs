@@ -1,6 +1,7 @@
 using System.Linq;
 using Host;
 using UnityEngine;
+using Xunit;
 
 namespace Game.Tests
 {
@@ -84,6 +85,22 @@ namespace Game.Tests
             card.ForcePlaceOnSlot(slot);
             Do("wait 0.2");
             return card;
+        }
+
+        /// <summary>Swaps the hand's first card through the mulligan button: a card of another design comes, and the button goes.</summary>
+        protected void Mulligan()
+        {
+            Card old = Hand.CardsInHand[0];
+            string oldDesign = old.Data.Data.DesignId;
+            Do("click Table/Mulligan Button", "wait 0.5");
+            Assert.NotNull(At("Mulligan Panel"));
+            Click(old);
+            Do("wait 1.5");
+            Assert.True(old == null);
+            Assert.Equal(5, Hand.CardsInHand.Count);
+            Assert.NotEqual(oldDesign, Hand.CardsInHand.Last().Data.Data.DesignId);
+            Assert.Null(At("Table/Mulligan Button"));
+            Assert.Null(At("Mulligan Panel"));
         }
 
         protected void PullLever() => Do("click Table/Lever", "wait 12");

@@ -19,27 +19,13 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void MulliganSwapsOneCardOnceAndEscapeCancelsIt()
+        public void EscapeCancelsTheMulliganAndKeepsItsButtonForALaterSwap()
         {
-            Card old = Hand.CardsInHand[0];
-            string oldDesign = old.Data.Data.DesignId;
-            Do("click Table/Mulligan Button", "wait 0.5");
-            Assert.NotNull(At("Mulligan Panel"));
-
-            Click(old);
-            Do("wait 1.5");
-
-            Assert.True(old == null);
-            Assert.Equal(5, Hand.CardsInHand.Count);
-            Assert.NotEqual(oldDesign, Hand.CardsInHand.Last().Data.Data.DesignId);
-            Assert.Null(At("Table/Mulligan Button"));
-            Assert.Null(At("Mulligan Panel"));
-
-            StartBattle();
-            Do("click Table/Mulligan Button", "wait 0.5", "key Escape", "wait 0.5");
+            Do("click Table/Mulligan Button", "wait 0.5", "key Escape", "wait 0.5", "show Table");
             Assert.False(Find<MulliganManager>().IsActive);
             Assert.Null(At("Mulligan Panel"));
-            Assert.NotNull(At("Table/Mulligan Button"));
+            Assert.Contains("Mulligan Button [button]", Output.ToString());
+            Mulligan();
         }
 
         [Fact]
@@ -105,9 +91,11 @@ namespace Game.Tests
 
             PullLever();
 
-            Assert.Null(SlotAt(1, 2).CurrentCard);
+            Card contract = SlotAt(1, 2).CurrentCard; // the kill leaves a neutral contract card on the Imp's slot
+            Assert.True(contract.IsContractCard && contract.TypeOfCard == BattleManager.Type.None);
+            Assert.Contains(Log, line => line.StartsWith("Контракт: создана карта"));
             Assert.Equal(3, ghoul.Damagable.CurrentHealth);
-            Assert.Equal(20, PlayerSouls.CurrentHealth);
+            Assert.Equal(20, PlayerSouls.CurrentHealth); // 19 after the Ghoul's cost, and the bounty the contract left
             Assert.Equal("Imp", SlotAt(2, 2).CurrentCard.Data.Data.cardName);
             Assert.IsType<DrawChoiceState>(Battle.CurrentState);
             Assert.False(At("Table/Lever").GetComponent<InteractableButton>().Interactable);

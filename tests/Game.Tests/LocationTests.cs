@@ -142,6 +142,15 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void EachBattleOfTheRunOffersItsMulligan()
+        {
+            Mulligan();
+            WinBattle();
+            StartNextBattle();
+            Mulligan();
+        }
+
+        [Fact]
         public void TheSecondChanceContractRestoresASinAndTheRunGoesOn()
         {
             Find<RunContractManager>().Acquire(Contract("second_chance", "Второй шанс", RunContractEffect.SecondChance, "Ещё одна попытка."));

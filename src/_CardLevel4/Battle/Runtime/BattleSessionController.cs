@@ -48,6 +48,7 @@ public sealed class BattleSessionController : MonoBehaviour, IBattleSession
 
             _turnManager?.ResetForNewBattle();
             _selectionManager?.ResetForNewBattle();
+            _mulliganManager?.ResetForNewBattle();
             ClearBattlefield();
             _handManager?.ClearHand();
             _discardPileManager?.ResetForNewBattle();

@@ -267,6 +267,9 @@ public class TurnManager : MonoBehaviour
             _mulliganManager.ResetMulligansAmount();
         }
 
+        if (_mulliganButtons != null)
+            System.Array.ForEach(_mulliganButtons, _mulliganButton => _mulliganButton.gameObject.SetActive(true));
+
         StartTurnPreparation();
     }
 

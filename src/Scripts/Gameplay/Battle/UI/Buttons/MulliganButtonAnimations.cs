@@ -117,6 +117,9 @@ public class MulliganButtonAnimations : MonoBehaviour
             transform
                 .DORotate(_initialRotation, _animationDuration)
                 .SetEase(_animationEase);
+
+        if (_interactableButton != null)
+            _interactableButton.Interactable = true;
     }
     
     private void DestroyMulliganButton()
