@@ -149,7 +149,7 @@ public sealed class RunContractManager : MonoBehaviour, IEventContractService
     {
         if (request.ContentType != NodeContentType.Battle && request.ContentType != NodeContentType.Boss) return;
         var burning = _active.Find(x => x.Definition.Effect == RunContractEffect.BurningSouls && !x.Activated && !x.RewardPending);
-        if (burning != null) burning.Activated = true;
+        if (burning != null && request.ContentType == NodeContentType.Boss) burning.Activated = true;
         ApplyStartingSouls();
     }
 

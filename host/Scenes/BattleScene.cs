@@ -34,7 +34,7 @@ namespace Host
             // ── Heroes ──
             var player = Obj("Player");
             player.tag = "Player";
-            var playerHealth = player.AddComponent<UnitDamagable>().Set("_maxHealth", 20);
+            var playerHealth = player.AddComponent<UnitDamagable>().Set("_maxHealth", 30).Set("_startHealth", 20); // room for the Soul Bag's 24
             SoulsDisplay(player.transform);
             var demon = Obj("Demon");
             var demonHealth = demon.AddComponent<UnitDamagable>().Set("_maxHealth", 20);

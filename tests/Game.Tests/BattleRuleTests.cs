@@ -97,7 +97,7 @@ namespace Game.Tests
             ghoul.Damagable.TakeDamage(1);
             ghoul.Damagable.Heal(5);
 
-            Assert.Equal(new[] { 16, 20 }, reports);
+            Assert.Equal(new[] { 16, 26 }, reports); // the player's maximum is 30
             Assert.Equal(new[] { -1, 1 }, damage);
             Assert.Equal("3", At("Board/Slot 3-3/Card(Clone)/Visual/Health").GetComponent<TMPro.TMP_Text>().text);
         }

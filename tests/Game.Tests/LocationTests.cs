@@ -21,15 +21,6 @@ namespace Game.Tests
             ToMap();
         }
 
-        /// <summary>Declines the event, or gives the riddle's right answer, and waits for the map.</summary>
-        private void PassEvent()
-        {
-            WaitFor(() => OnMap || At(View + "/Decline") != null || Options.Length > 0);
-            if (At(View + "/Decline") != null) Do($"click {View}/Decline");
-            else if (Options.Length > 0) Click(Options.FirstOrDefault(o => o.GetComponentInChildren<TMPro.TMP_Text>().text == "Пустота") ?? Options[0]);
-            WaitFor(() => OnMap);
-        }
-
         private void LoseBattle()
         {
             PlayerSouls.TakeDamage(100);
@@ -94,20 +85,8 @@ namespace Game.Tests
             Assert.Equal(NodeState.COMPLETED, StateOf("b1"));
             Assert.Contains(Map.CurrentMap.Nodes, n => n.SectionIndex == 0 && n.State == NodeState.AVAILABLE);
 
-            for (int step = 0; step < 20 && Flow.CurrentState == LocationFlowState.Map; step++)
-            {
-                MapNodeData next = Map.CurrentMap.Nodes.First(n => n.State == NodeState.AVAILABLE);
-                Do($"click {Nodes}{next.Id}", "wait 2");
-                if (next.Type == NodeType.BOSS)
-                {
-                    DemonSouls.TakeDamage(100);
-                    WaitFor(() => Cards.Length > 0 || Flow.CurrentState == LocationFlowState.LocationComplete);
-                    TakeReward();
-                }
-                else if (next.Type == NodeType.BATTLE) WinBattle();
-                else PassEvent();
-            }
-
+            ToBoss();
+            WinBoss();
             Assert.Equal(LocationFlowState.LocationComplete, Flow.CurrentState);
             Do("wait 2", "show Result Canvas");
             Assert.NotNull(At("Result Canvas/Result"));
@@ -128,6 +107,48 @@ namespace Game.Tests
             LoseBattle();
             Assert.Equal(LocationFlowState.RunFailed, Flow.CurrentState);
             Assert.NotNull(At("Result Canvas/Result"));
+        }
+
+        private void WinBoss()
+        {
+            Do($"click {Nodes}boss", "wait 2");
+            DemonSouls.TakeDamage(100);
+            WaitFor(() => Cards.Length > 0 || Flow.CurrentState == LocationFlowState.LocationComplete);
+            TakeReward();
+        }
+
+        [Fact]
+        public void TheBossOffersNoDrawAndALossSavedBySecondChanceLeavesItToPlayAgain()
+        {
+            Contracts.Acquire(Contract("second_chance", "Второй шанс", RunContractEffect.SecondChance, "Ещё одна попытка."));
+            WinBattle();
+            ToBoss();
+            Do($"click {Nodes}boss", "wait 2");
+            Serialized.Set(Find<TurnManager>(), "_concessionAfterTurn", 1);
+            PullLever();
+            Do("click Table/Take Card", "wait 2");
+            Assert.Equal(2, Find<TurnManager>().TurnCount);
+            Assert.IsType<PreparationState>(Battle.CurrentState);
+
+            LoseBattle();
+            ToMap();
+            Assert.Equal(NodeState.AVAILABLE, StateOf("boss"));
+            WinBoss();
+            Do("wait 2");
+            Assert.Equal(LocationFlowState.LocationComplete, Flow.CurrentState);
+            Assert.NotNull(At("Result Canvas/Result"));
+        }
+
+        [Fact]
+        public void TheSoulBagStartsTheNextBattleWith24SoulsAndTheOneAfterWith22()
+        {
+            ToEvent("EVENT_LIMBO_SOUL_TRIAL");
+            Choose("Мешок душ");
+            StartNextBattle();
+            Assert.Equal(24, PlayerSouls.CurrentHealth);
+            WinBattle();
+            StartNextBattle();
+            Assert.Equal(22, PlayerSouls.CurrentHealth);
         }
 
         private void StartNextBattle()

@@ -68,6 +68,34 @@ namespace Game.Tests
             Confirm();
         }
 
+        /// <summary>Declines the event, or gives the riddle's right answer, and waits for the map.</summary>
+        protected void PassEvent()
+        {
+            WaitFor(() => OnMap || At(View + "/Decline") != null || Options.Length > 0);
+            if (At(View + "/Decline") != null) Do($"click {View}/Decline");
+            else if (Options.Length > 0) Click(Options.FirstOrDefault(o => o.GetComponentInChildren<TMPro.TMP_Text>().text == "Пустота") ?? Options[0]);
+            WaitFor(() => OnMap);
+        }
+
+        /// <summary>Plays the map's first available node, winning battles and passing events, until the boss is available.</summary>
+        protected void ToBoss()
+        {
+            for (int step = 0; step < 20 && Map.CurrentMap.FindNode("boss").State != NodeState.AVAILABLE; step++)
+            {
+                MapNodeData next = Map.CurrentMap.Nodes.First(n => n.State == NodeState.AVAILABLE);
+                if (next.Type == NodeType.BATTLE)
+                {
+                    WinBattle(next.Id);
+                    TakeReward();
+                }
+                else
+                {
+                    Enter(next.Id);
+                    PassEvent();
+                }
+            }
+        }
+
         protected static bool OnMap => Flow.CurrentState == LocationFlowState.Map;
 
         /// <summary>Clicks the option with that label and waits for the event to go on.</summary>

@@ -125,22 +125,45 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AWonBattleTradesADemonCardOrWithBurningSoulsGivesTwoOfFive()
+        public void AWonBattleTradesADemonCardOrWithBurningSoulsTheBossBurnsASoulATurnAndItsWinGivesTwoOfFive()
         {
             ToEvent("EVENT_UNIVERSAL_BURNING_CHOICE"); // the first battle's reward: a demon card for Mending or Lancer
             Assert.Single(Deck.GetCardInstances(), i => i.CreatedBy == CardInstanceOrigin.EventGenerated);
             Assert.Equal(1, Deck.CountInstancesOfDesignId("mending") + Deck.CountInstancesOfDesignId("lancer"));
 
             Choose("ПРОДОЛЖИТЬ");
+            Do("wait 1", $"click {Nodes}b2", "wait 2");
+            Assert.Equal(0, SoulsBurnedAtTurnStart());
+            DemonSouls.TakeDamage(100);
+            WaitFor(() => OnMap || Cards.Length > 0);
+            TakeReward();
+            ToBoss();
+
             int size = Deck.MaxDeckSize, count = Deck.Count;
-            WinBattle("b2");
+            Do($"click {Nodes}boss", "wait 2");
+            Assert.Equal(1, SoulsBurnedAtTurnStart());
+            DemonSouls.TakeDamage(100);
+            WaitFor(() => Cards.Length > 0);
             Assert.Equal(5, Cards.Length);
             Do("key W");
             Click(Cards[0]);
             Click(Cards[1]);
-            Confirm();
+            Do($"click {View}/Complete", "wait 3");
             Assert.Equal((size + 2, count + 2), (Deck.MaxDeckSize, Deck.Count));
             Assert.Empty(Held());
+            Assert.NotNull(At("Result Canvas/Result"));
+        }
+
+        /// <summary>Pulls the lever and gives how many souls the player lost when the turn started.</summary>
+        private int SoulsBurnedAtTurnStart()
+        {
+            Damagable souls = PlayerSouls;
+            int before = souls.CurrentHealth, atStart = before;
+            UnityEngine.Events.UnityAction started = () => atStart = souls.CurrentHealth;
+            GameEvents.OnTurnStarted += started;
+            PullLever();
+            GameEvents.OnTurnStarted -= started;
+            return before - atStart;
         }
 
         [Fact]

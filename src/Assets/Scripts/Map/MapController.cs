@@ -54,7 +54,7 @@ public class MapController : MonoBehaviour
         LocationEvents.OnMapShowRequested += ShowMap;
         LocationEvents.OnMapHideRequested += HideMap;
         MapEvents.OnBattleWon += OnBattleResult;
-        MapEvents.OnBattleLost += OnBattleResult;
+        MapEvents.OnBattleLost += OnBattleLost;
         MapEvents.OnBattleConceded += OnBattleResult;
         MapEvents.OnEventCompleted += OnEventResult;
         MapEvents.OnLocationComplete += OnLocationComplete;
@@ -65,7 +65,7 @@ public class MapController : MonoBehaviour
         LocationEvents.OnMapShowRequested -= ShowMap;
         LocationEvents.OnMapHideRequested -= HideMap;
         MapEvents.OnBattleWon -= OnBattleResult;
-        MapEvents.OnBattleLost -= OnBattleResult;
+        MapEvents.OnBattleLost -= OnBattleLost;
         MapEvents.OnBattleConceded -= OnBattleResult;
         MapEvents.OnEventCompleted -= OnEventResult;
         MapEvents.OnLocationComplete -= OnLocationComplete;
@@ -251,6 +251,12 @@ public class MapController : MonoBehaviour
     private void OnBattleResult()
     {
         _stateManager?.OnBattleWon();
+        _renderer?.ShowCurrentArea();
+    }
+
+    private void OnBattleLost()
+    {
+        _stateManager?.OnBattleLost();
         _renderer?.ShowCurrentArea();
     }
 

@@ -81,6 +81,20 @@ public class MapStateManager
         CompleteCurrent(true);
     }
 
+    /// <summary>Бой текущего узла проигран: босс снова доступен (второй шанс), обычный бой пройден.</summary>
+    public void OnBattleLost()
+    {
+        var node = _map?.FindNode(CurrentNodeId);
+        if (node == null || node.Type != NodeType.BOSS || node.State != NodeState.CURRENT)
+        {
+            CompleteCurrent(true);
+            return;
+        }
+
+        node.State = NodeState.AVAILABLE;
+        RaiseStateChanged(new List<MapNodeData> { node });
+    }
+
     /// <summary>Событие текущего узла завершено.</summary>
     public void OnEventCompleted()
     {

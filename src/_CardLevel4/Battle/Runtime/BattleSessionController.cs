@@ -72,7 +72,7 @@ public sealed class BattleSessionController : MonoBehaviour, IBattleSession
             }
 
             _battleStateMachine?.ResetForNewBattle();
-            _turnManager?.BeginNewBattle();
+            _turnManager?.BeginNewBattle(!isBossBattle);
 
             Debug.Log($"[BattleSession] Fresh {(isBossBattle ? "boss " : string.Empty)}battle prepared (index={battleIndex}).", this);
         }

@@ -256,9 +256,10 @@ public class TurnManager : MonoBehaviour
         _pendingDrawResult = PendingDrawResult.None;
     }
 
-    public void BeginNewBattle()
+    public void BeginNewBattle(bool concessionAvailable = true)
     {
         ResetForNewBattle();
+        _concessionWasOffered = !concessionAvailable; // ничья с боссом не предлагается
 
         Debug.Log("TurnManager: запуск новой боевой сессии.");
 
