@@ -89,6 +89,7 @@ namespace Host
                 DialogueDeliveryPolicy.Preserve, DialogueOneShotScope.None, new[] { DialogueTriggerType.TutorialHint },
                 new DialogueCondition { Field = DialogueConditionField.ExpectedAction, ExpectedActionValue = action },
                 new DialogueCondition { Field = DialogueConditionField.HintLevel, NumberValue = 1 }).Purpose = DialoguePurpose.Tutorial;
+            Hint("limba.hint.mulligan", DialogueExpectedAction.ResolveMulligan, "Не нравится рука? Одну карту можно сменить.");
             Hint("limba.hint.hand", DialogueExpectedAction.InspectHand, "Не спи. Посмотри на свои карты.");
             Hint("limba.hint.concession", DialogueExpectedAction.ResolveConcession, "Решай: уйти без потерь или биться дальше.");
             return lines;

@@ -45,6 +45,7 @@ namespace Game.Tests
             Assert.Equal(19, PlayerSouls.CurrentHealth);
 
             PlayerSouls.TakeDamage(17);
+            SkipLines(); // the low souls line takes the camera
             Play("Lancer", 2, 3);
             Assert.Null(SlotAt(2, 3).CurrentCard);
             Assert.Equal(2, PlayerSouls.CurrentHealth);
@@ -56,6 +57,7 @@ namespace Game.Tests
         {
             Card ghoul = Play("Ghoul", 1, 3);
             ghoul.Damagable.TakeDamage(2);
+            SkipLines(); // the hurt line takes the camera
             Card mending = Play("Mending", 1, 3);
             Assert.True(mending != null && mending.CurrentState == Card.State.Placed);
 

@@ -172,6 +172,13 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheFirstTurnLeftIdleGetsTheMulliganHint()
+        {
+            Do("wait 9");
+            Assert.Equal("Не нравится рука? Одну карту можно сменить.", Said);
+        }
+
+        [Fact]
         public void ALineStartedByIdCallsItsFlowBackWhenTheRunDropsItOrNoBubbleIsLeft()
         {
             var dialogue = Find<DialogueManager>();

@@ -57,8 +57,7 @@ public sealed class DialogueBattleBridge : MonoBehaviour, IDialogueContextProvid
         GameEvents.OnCardSelected += HandleCardSelected;
         GameEvents.OnTurnStarted += StopHints;
         GameEvents.OnMulliganEnded += HandlePlayerActive;
-        MapEvents.OnBattleStarted += HandleBattleStarted;
-        MapEvents.OnBossStarted += HandleBossStarted;
+        GameEvents.OnBattleStarted += HandleBattleStarted;
         MapEvents.OnBattleWon += HandleBattleEnded;
         MapEvents.OnBattleLost += HandleBattleEnded;
         MapEvents.OnBattleConceded += HandleBattleEnded;
@@ -91,8 +90,7 @@ public sealed class DialogueBattleBridge : MonoBehaviour, IDialogueContextProvid
         GameEvents.OnCardSelected -= HandleCardSelected;
         GameEvents.OnTurnStarted -= StopHints;
         GameEvents.OnMulliganEnded -= HandlePlayerActive;
-        MapEvents.OnBattleStarted -= HandleBattleStarted;
-        MapEvents.OnBossStarted -= HandleBossStarted;
+        GameEvents.OnBattleStarted -= HandleBattleStarted;
         MapEvents.OnBattleWon -= HandleBattleEnded;
         MapEvents.OnBattleLost -= HandleBattleEnded;
         MapEvents.OnBattleConceded -= HandleBattleEnded;
@@ -174,13 +172,7 @@ public sealed class DialogueBattleBridge : MonoBehaviour, IDialogueContextProvid
         DialogueEvents.Raise(new DialogueContext { TriggerType = trigger });
     }
 
-    private void HandleBattleStarted(int branchIndex)
-    {
-        _battleActive = true;
-        ResetBattleState();
-    }
-
-    private void HandleBossStarted()
+    private void HandleBattleStarted()
     {
         _battleActive = true;
         ResetBattleState();
