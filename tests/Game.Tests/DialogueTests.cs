@@ -21,14 +21,6 @@ namespace Game.Tests
         /// <summary>The line in the bubble, or null when no bubble is up.</summary>
         private static string Said => At(Bubble) == null ? null : At(Bubble + "/Text").GetComponent<TMP_Text>().text;
 
-        /// <summary>The mulligan ends the first turn's opening: the player's active phase begins.</summary>
-        private void Mulligan()
-        {
-            Do("click Table/Mulligan Button", "wait 0.5");
-            Click(Hand.CardsInHand[0]);
-            Do("wait 1.5");
-        }
-
         [Fact]
         public void TheFirstRunOpensWithItsLineTheMapFollowsTheClickAndTheNextRunGetsARepeatLine()
         {
