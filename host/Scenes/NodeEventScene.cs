@@ -28,8 +28,11 @@ namespace Host
                     .Set("_button", option).Set("_label", option.GetComponentInChildren<TMP_Text>())))
                 .Set("_declineButton", decline).Set("_completeButton", complete)
                 .Set("_completeButtonText", complete.GetComponentInChildren<TMP_Text>());
+            var anchor = Obj("Event World Anchor").transform;
             Obj("Node Event Presentation").AddComponent<NodeEventPresentationController>()
-                .Set("_cameraManager", refs.CameraManager).Set("_playerHand", refs.Hand.gameObject).Set("_eventView", view);
+                .Set("_cameraManager", refs.CameraManager).Set("_playerHand", refs.Hand.gameObject).Set("_eventView", view)
+                .Set("_eventWorldPresentationAnchor", anchor);
+            var surface = ChoiceSurface();
 
             var voidCard = BattleContent.Card("void", "Void", CardType.Landscape, 0, 0, 1, "Пустой карман.");
             voidCard.isPlayable = voidCard.removable = voidCard.cloneable = false;
@@ -37,7 +40,7 @@ namespace Host
             {
                 Event("EVENT_UNIVERSAL_BURNING_CHOICE", "Горящий выбор", EventType.RISK_REWARD, true,
                     Asset<BurningChoiceMechanicSO>("Burning Choice").Set("_contract", refs.BurningSouls)
-                        .Set("_completionDialogueId", "limba.event.burning_choice.complete")),
+                        .Set("_completionDialogueId", "limba.event.burning_choice.complete"), surface),
                 Event("EVENT_UNIVERSAL_DRAINING_WELL", "Иссушающий колодец", EventType.DECK_EDIT, true,
                     Asset<DrainingWellMechanicSO>("Draining Well")),
                 Event("EVENT_LIMBO_POCKET_RIDDLE", "Загадка кармана", EventType.SPECIAL, false,
@@ -58,7 +61,7 @@ namespace Host
                     {
                         Choice("Испытание душ", "limba.event.soul_trial.trial", refs.SoulTrial),
                         Choice("Мешок душ", "limba.event.soul_trial.bag", refs.SoulBag),
-                    })),
+                    }), surface),
             };
             var pool = new List<MapEventDef>();
             foreach (var definition in events)
@@ -86,18 +89,37 @@ namespace Host
                 .Set("_dialogueSystemRef", refs.Dialogue).Set("_view", view).Set("_demonCardChoiceField", Field("Demon Field", 1, 5, true));
         }
 
-        private static NodeEventDefinitionSO Event(string id, string name, EventType category, bool repeatable, NodeEventMechanicSO mechanic)
+        private static NodeEventDefinitionSO Event(string id, string name, EventType category, bool repeatable, NodeEventMechanicSO mechanic,
+            GameObject world = null)
         {
             bool table = !(mechanic is BurningChoiceMechanicSO || mechanic is SoulTrialMechanicSO);
             return Asset<NodeEventDefinitionSO>(name)
                 .Set("_technicalId", id).Set("_displayName", name).Set("_category", category).Set("_mechanic", mechanic)
                 .Set("_presentation", table ? NodeEventPresentation.Table : NodeEventPresentation.Intermission)
-                .Set("_canDecline", !(mechanic is PocketRiddleMechanicSO)).Set("_repeatable", repeatable)
+                .Set("_canDecline", !(mechanic is PocketRiddleMechanicSO)).Set("_repeatable", repeatable).Set("_worldPresentationPrefab", world)
                 .Set("_introDialogueId", "limba.event." + mechanic.name.ToLowerInvariant().Replace(' ', '_') + ".intro");
         }
 
         private static NodeEventChoice Choice(string label, string resultDialogueId, RunContractSO contract = null, bool correct = false) =>
             new NodeEventChoice { Label = label, ResultDialogueId = resultDialogueId, Contract = contract, IsCorrect = correct };
+
+        /// <summary>The events' 3D prefab for two option choices: a surface that drops in, with a table button and a label per choice.</summary>
+        private static GameObject ChoiceSurface()
+        {
+            var root = Obj("Event Surface");
+            root.AddComponent<NodeEventWorldEntranceAnimation>();
+            var buttons = new InteractableButton[2];
+            var labels = new TMP_Text[2];
+            for (int i = 0; i < buttons.Length; i++)
+            {
+                buttons[i] = Obj("Choice " + (i + 1), root.transform, typeof(BoxCollider)).AddComponent<InteractableButton>().Set("_interactable", false);
+                buttons[i].transform.localPosition = new Vector3(i - 0.5f, 0f, 0f);
+                labels[i] = Obj("Label", buttons[i].transform).AddComponent<TextMeshPro>();
+                labels[i].gameObject.SetActive(false);
+            }
+            root.AddComponent<NodeEventWorldChoiceView>().Set("_buttons", buttons).Set("_labels", labels);
+            return Player.Prefab(root);
+        }
 
         /// <summary>A card field prefab: rows of leaf slots.</summary>
         private static NodeEventCardFieldView Field(string name, int rows, int perRow, bool leadingOnly)

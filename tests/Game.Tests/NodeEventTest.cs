@@ -48,7 +48,7 @@ namespace Game.Tests
         {
             Do("wait 1", $"click {Nodes}{node}");
             WaitFor(() => !OnMap);
-            WaitFor(() => OnMap || Options.Length > 0 || Cards.Length > 0 || At(View + "/Complete") != null);
+            WaitFor(() => OnMap || Options.Length > 0 || WorldLabels.Length > 0 || Cards.Length > 0 || At(View + "/Complete") != null);
         }
 
         protected void WinBattle(string node)
@@ -70,10 +70,13 @@ namespace Game.Tests
 
         protected static bool OnMap => Flow.CurrentState == LocationFlowState.Map;
 
-        /// <summary>Clicks the option with that label and waits for the event to go on.</summary>
+        /// <summary>Clicks the option with that label (a 3D one from the table's view where the event shows its choices there) and waits for the event to go on.</summary>
         protected void Choose(string label)
         {
-            Click(Option(label));
+            if (WorldLabels.Any(l => l.text == label))
+                Do("key W", "click " + PathOf(WorldChoice(label).gameObject));
+            else
+                Click(Option(label));
             WaitFor(() => OnMap || Cards.Length > 0);
         }
 
@@ -86,6 +89,13 @@ namespace Game.Tests
 
         protected NodeEventOptionChoiceView[] Options => EventView.GetComponentsInChildren<NodeEventOptionChoiceView>();
         protected NodeEventCardChoiceView[] Cards => EventView.GetComponentsInChildren<NodeEventCardChoiceView>();
+
+        /// <summary>The labels of the choices on the event's 3D presentation.</summary>
+        protected static TMPro.TMP_Text[] WorldLabels =>
+            Find<NodeEventWorldChoiceView>()?.GetComponentsInChildren<TMPro.TMP_Text>() ?? Array.Empty<TMPro.TMP_Text>();
+
+        protected static InteractableButton WorldChoice(string label) =>
+            WorldLabels.First(l => l.text == label).GetComponentInParent<InteractableButton>();
 
         protected NodeEventOptionChoiceView Option(string label) =>
             Options.First(o => o.GetComponentInChildren<TMPro.TMP_Text>().text == label);

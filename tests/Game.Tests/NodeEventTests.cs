@@ -32,6 +32,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void BurningChoiceShowsItsChoicesOnTheTableAndTheyGoWithTheEvent()
+        {
+            const string Anchor = "Event World Anchor";
+            ToEvent("EVENT_UNIVERSAL_BURNING_CHOICE");
+            Assert.Empty(Options);
+            Do("show " + Anchor, "key W", "show " + Anchor, $"click {Anchor}/Event Surface(Clone)/Choice 1", "show Dialogue");
+            foreach (string line in new[] { "Event Surface(Clone)", "Choice 1 [button, not interactable]", "Choice 1 [button]",
+                         "Label [text \"ОТКАЗАТЬ\"]", "Label [text \"ПРОДОЛЖИТЬ\"]", "burning_choice.decline" })
+                Assert.Contains(line, Output.ToString());
+            WaitFor(() => OnMap);
+            Assert.Empty(Held());
+            Assert.Null(At(Anchor + "/Event Surface(Clone)"));
+        }
+
+        [Fact]
         public void DrainingWellLowersAStatOfThePickedCard()
         {
             ToEvent("EVENT_UNIVERSAL_DRAINING_WELL");
@@ -100,12 +115,14 @@ namespace Game.Tests
         public void SoulTrialGivesTheChosenContractAndDisablesChoicesThatCantBeHad()
         {
             string node = ToEvent("EVENT_LIMBO_SOUL_TRIAL");
-            Assert.All(Options, o => Assert.True(o.GetComponent<UnityEngine.UI.Button>().interactable));
+            Do("key W");
+            Assert.Equal(new[] { true, true }, WorldLabels.Select(l => WorldChoice(l.text).Interactable));
             Choose("Мешок душ");
             Assert.Equal(RunContractEffect.SoulBag, Assert.Single(Held()).Effect);
 
             NextLocation(node);
-            Assert.All(Options, o => Assert.False(o.GetComponent<UnityEngine.UI.Button>().interactable));
+            Do("key W");
+            Assert.Equal(new[] { false, false }, WorldLabels.Select(l => WorldChoice(l.text).Interactable));
             Do($"click {View}/Decline");
             WaitFor(() => OnMap);
             Assert.Single(Held());
