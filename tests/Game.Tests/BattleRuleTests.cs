@@ -63,6 +63,22 @@ namespace Game.Tests
 
             Attack(Spawn("Twin Fang", Side.Player, 2, 4));
             Assert.Equal(1, warden.Damagable.CurrentHealth);
+
+            Design("Lancer").tagTriggers.Add(Design("Twin Fang").tagTriggers[0]); // a piercing card that attacks twice
+            Card wall = Spawn("Warden", Side.Enemy, 1, 2);
+            Attack(Spawn("Lancer", Side.Player, 1, 3));
+            Assert.True(wall == null); // 3, then the 2 left of its 5
+        }
+
+        [Fact]
+        public void AHurtCardRunsItsOnDamagedTags()
+        {
+            TagSO heal = Design("Mending").tagTriggers[0].tag; // heals the card it runs on by 3
+            Design("Warden").tagTriggers.Add(new TagTriggerBinding { tag = heal, trigger = TagTrigger.OnDamaged });
+            Card warden = Spawn("Warden", Side.Player, 2, 3);
+            warden.Damagable.TakeDamage(4);
+            Do("wait 0.5");
+            Assert.Equal(4, warden.Damagable.CurrentHealth);
         }
 
         [Fact]
@@ -94,12 +110,23 @@ namespace Game.Tests
 
             PlayerSouls.TakeDamage(4);
             PlayerSouls.Heal(10);
+            var ui = ghoul.GetComponent<CardUI>();
+            var health = At("Board/Slot 3-3/Card(Clone)/Visual/Health").GetComponent<TMPro.TMP_Text>();
+            Color increased = (Color)Serialized.Get(ui, "_increasedStatColor");
+            bool shown = false;
+            ui.AnimateStatChange(CardRuntimeStat.Damage, 2, 3, () => shown = true);
+            Assert.Equal(increased, At("Board/Slot 3-3/Card(Clone)/Visual/Damage").GetComponent<TMPro.TMP_Text>().color);
             ghoul.Damagable.TakeDamage(1);
+            Assert.True(shown); // the damage cut the stat's animation short, and its caller still heard the end
+            Assert.Equal(Design("Ghoul").statDecreaseColor, health.color);
             ghoul.Damagable.Heal(5);
+            Assert.Equal(increased, health.color);
+            Do("wait 0.5");
 
             Assert.Equal(new[] { 16, 26 }, reports); // the player's maximum is 30
             Assert.Equal(new[] { -1, 1 }, damage);
-            Assert.Equal("3", At("Board/Slot 3-3/Card(Clone)/Visual/Health").GetComponent<TMPro.TMP_Text>().text);
+            Assert.Equal("3", health.text);
+            Assert.Equal(Design("Ghoul").healthColor, health.color);
         }
 
         [Fact]

@@ -293,7 +293,7 @@ public class CardUI : MonoBehaviour
         ResetStatChangeFeedback();
         target.text = currentValue.ToString();
         Color defaultColor = GetDefaultStatColor(stat);
-        Color feedbackColor = GetDecreaseStatColor(_visualData);
+        Color feedbackColor = currentValue > previousValue ? _increasedStatColor : GetDecreaseStatColor(_visualData);
         PlayStatChangeFeedback(target, feedbackColor, defaultColor, true, completed);
     }
     public void SetOutline(bool visible, Color? color = null)
@@ -471,8 +471,8 @@ public class CardUI : MonoBehaviour
         }
 
         bool decreased = delta < 0;
-        Color feedbackColor = GetDecreaseStatColor(_cardData != null ? _cardData.Data : _visualData);
-        PlayStatChangeFeedback(healthText, feedbackColor, GetDefaultStatColor(CardRuntimeStat.Health), decreased);
+        Color feedbackColor = decreased ? GetDecreaseStatColor(_cardData != null ? _cardData.Data : _visualData) : _increasedStatColor;
+        PlayStatChangeFeedback(healthText, feedbackColor, GetDefaultStatColor(CardRuntimeStat.Health), true);
     }
 
     private void PlayStatChangeFeedback(
@@ -512,7 +512,7 @@ public class CardUI : MonoBehaviour
 
     private void ResetStatChangeFeedback()
     {
-        _statChangeSequence?.Kill();
+        _statChangeSequence?.Kill(true);
         if (_animatedStatRect != null)
         {
             _animatedStatRect.localScale = _animatedStatInitialScale;

@@ -29,10 +29,17 @@ public class GameBootstrapper : MonoBehaviour
     [Tooltip("Длительность анимации перемещения (сек).")]
     [SerializeField] private float _moveAnimationDuration = 0.3f;
 
+    private TagService _tagService;
+
     private void Awake()
     {
         InitializeDecks();
         RegisterServices();
+    }
+
+    private void OnDestroy()
+    {
+        _tagService?.Dispose();
     }
 
     private void InitializeDecks()
@@ -65,6 +72,7 @@ public class GameBootstrapper : MonoBehaviour
         ServiceLocator.Register(typeof(SlotService), slotService);
 
         TagService tagService = new TagService(slotService, _moveAnimationDuration);
+        _tagService = tagService;
         ServiceLocator.Register<ITagService>(tagService);
 
         AttackService attackService = new AttackService(

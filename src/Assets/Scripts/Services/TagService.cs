@@ -6,7 +6,7 @@ using DG.Tweening;
 /// <summary>
 /// Сервис для обработки тегов карт.
 /// </summary>
-public class TagService : ITagService
+public class TagService : ITagService, System.IDisposable
 {
     private readonly ISlotService _slotService;
     
@@ -17,6 +17,12 @@ public class TagService : ITagService
         _slotService = slotService;
         _moveDuration = moveDuration;
         GameEvents.OnCardDamaged += OnCardDamagedHandler;
+    }
+
+    /// <summary>Отписывает сервис от событий боя (при уничтожении сцены, которая его создала).</summary>
+    public void Dispose()
+    {
+        GameEvents.OnCardDamaged -= OnCardDamagedHandler;
     }
     
     public IEnumerator ProcessTags(TagTrigger trigger)
@@ -241,9 +247,9 @@ public class TagService : ITagService
     
     private void OnCardDamagedHandler(Card card, int damage)
     {
-        if (card != null)
+        if (card != null && damage < 0)
         {
-            ProcessTagsForCard(card, TagTrigger.OnDamaged);
+            card.StartCoroutine(ProcessTagsForCard(card, TagTrigger.OnDamaged));
         }
     }
 }

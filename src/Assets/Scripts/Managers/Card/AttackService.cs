@@ -76,7 +76,8 @@ public class AttackService : IAttackService
         // Обработка Piercing и множественных атак
         if (hasPierce)
         {
-            yield return PerformPiercingAttack(attacker, attackerSlot, initialDamage);
+            for (int i = 0; i < attackCount; i++)
+                yield return PerformPiercingAttack(attacker, attackerSlot, initialDamage, i == attackCount - 1);
             yield break;
         }
 
