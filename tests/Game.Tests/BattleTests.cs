@@ -84,6 +84,27 @@ namespace Game.Tests
             Do("wait 0.5");
             Assert.Equal("ghoul.table", At(art).GetComponent<UnityEngine.UI.Image>().sprite.name);
             Assert.Equal(1f, ghoul.transform.localScale.x, 3);
+
+            Card lancer = InHand("Lancer"); // put down at once, while it still flies to the wait position
+            Click(lancer);
+            if (lancer.CurrentState != Card.State.Selected) Click(lancer);
+            Do("click Board/Slot 2-3", "wait 1");
+            Assert.Same(lancer, SlotAt(2, 3).CurrentCard);
+            Assert.Equal(Vector3.zero, lancer.transform.localPosition);
+        }
+
+        [Fact]
+        public void TheDemonsSpellFindsTheCreatureItsModulePlaced()
+        {
+            var module = ((System.Collections.Generic.List<TurnsModule>)Serialized.Get(Find<BotManager>(), "_modulesIntensity1"))[0];
+            TurnsModule.Turn imp = module.ModuleTurns[1].Turns[0];
+            imp.ActionId = "A2";
+            module.ModuleTurns[1].Turns = new[] { imp, new TurnsModule.Turn { CardToPut = Design("Mending"), TargetActionId = "A2" } };
+
+            PullLever();
+
+            Assert.Equal("Imp", SlotAt(2, 2).CurrentCard.Data.Data.cardName);
+            Assert.Contains(SlotAt(2, 2).GetComponentsInChildren<Card>(), c => c.Data.Data.cardName == "Mending");
         }
 
         [Fact]

@@ -440,6 +440,11 @@ public class BotManager : MonoBehaviour, IBattleBrain
         yield return DOTween.Sequence().Join(tweenPos).Join(tweenScale).Join(tweenRot).WaitForCompletion();
 
         card.ForcePlaceOnSlot(targetSlot);
+
+        if (!string.IsNullOrWhiteSpace(turn.ActionId))
+        {
+            _moduleActionResults[turn.ActionId] = new ModuleActionResult(card, targetSlot);
+        }
         
         Debug.Log($"Бот разместил карту {card.name} на слоте {targetSlot.name}");
     }

@@ -53,6 +53,7 @@ public class Card : MonoBehaviour
     [SerializeField] private int _placedSortingOrder = 10;
     [SerializeField] private int _placedZoomSortingOrder = 1000;
     private Tween _moveTween;
+    private Tween _placementTween;
 
     private Vector3 _initialLocalPosition;
     private Quaternion _initialLocalRotation;
@@ -398,6 +399,7 @@ public class Card : MonoBehaviour
         }
 
         transform.DOKill();
+        _moveTween?.Kill();
 
         _currentState = State.Placed;
         SetCardVisualMode(CardUI.VisualMode.Table);
@@ -481,6 +483,7 @@ public class Card : MonoBehaviour
             }
 
             GameEvents.InvokeCardHoveredInHand(this);
+            _isHoverVisualRaised = true;
             if (_hoverVisual != null)
             {
                 _hoverVisual.DOKill();
@@ -494,7 +497,6 @@ public class Card : MonoBehaviour
                     .SetEase(TweenEaseUtility.Resolve(_hoverEase));
                 if (_hoverCanvas != null)
                 {
-                    _isHoverVisualRaised = true;
                     _hoverCanvas.overrideSorting = true;
                     _hoverCanvas.sortingOrder = 32767;
                 }
@@ -537,6 +539,7 @@ public class Card : MonoBehaviour
 
     private void RestoreHoverVisual()
     {
+        _isHoverVisualRaised = false;
         if (_hoverVisual == null)
         {
             return;
@@ -545,7 +548,6 @@ public class Card : MonoBehaviour
         _hoverVisual.DOKill();
         _hoverVisual.DOScale(_hoverVisualInitialScale, _hoverAnimDuration).SetEase(TweenEaseUtility.Resolve(_hoverEase));
         _hoverVisual.DOLocalMove(_hoverVisualInitialPosition, _hoverAnimDuration).SetEase(TweenEaseUtility.Resolve(_hoverEase));
-        _isHoverVisualRaised = false;
         if (_hoverCanvas != null)
         {
             _hoverCanvas.overrideSorting = _hoverCanvasOverrideSorting;
@@ -658,6 +660,7 @@ public class Card : MonoBehaviour
             return;
         }
 
+        _placementTween?.Kill(true);
         _isPlacedZoomed = zoomed;
         transform.DOKill();
 
@@ -766,6 +769,7 @@ public class Card : MonoBehaviour
 
     private void NotifyPlacementCompletedAfter(Tween placementTween)
     {
+        _placementTween = placementTween;
         if (placementTween == null)
         {
             GameEvents.InvokeCardPlacementCompleted(this);
@@ -793,6 +797,7 @@ public class Card : MonoBehaviour
         if (col != null) col.enabled = false;
 
         // 2. Перемещаем карту на слот
+        _moveTween?.Kill();
         _placedSlot = slot;
         transform.SetParent(slot.transform, true);
         PreparePlacedVisualState(new Vector3(0f, 0.015f, 0f), _initialScale * 0.8f);
