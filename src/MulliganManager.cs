@@ -83,7 +83,7 @@ public class MulliganManager : MonoBehaviour
 
     private void OnCardClickedInHand(Card card)
     {
-        if (!_isActive || !_handManager.CardsInHand.Contains(card))
+        if (!_isActive || _mulligansLeft <= 0 || !_handManager.CardsInHand.Contains(card))
             return;
 
         if (card.IsGenerated)
@@ -103,6 +103,7 @@ public class MulliganManager : MonoBehaviour
         _discardPileManager.AddToDiscard(card.Data.Data);
         _handManager.RemoveCardWithDestroy(card);
         _handManager.AddCard(newCardData, false);
+        _mulligansLeft--;
 
         Debug.Log($"Карта заменена на {newCardData.cardName}");
 

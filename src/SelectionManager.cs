@@ -277,6 +277,13 @@ public class SelectionManager : MonoBehaviour
         if (_selectedCard != null)
             _selectedCard.transform.DOKill();
 
+        if (_selectedCard != null && _targetPreviewService != null)
+        {
+            GameEvents.OnSlotHoverEnter -= OnSlotHoverEnterForPreview;
+            GameEvents.OnSlotHoverExit -= OnSlotHoverExitForPreview;
+            _targetPreviewService.ClearPreview();
+        }
+
         _selectedCard = null;
         _isHandModeActive = false;
         ClearHighlights();

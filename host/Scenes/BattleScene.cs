@@ -76,7 +76,8 @@ namespace Host
             Text(mulliganPanel.transform, "Hint", "Выберите карту для замены");
             mulliganPanel.SetActive(false);
             var mulligan = Add<MulliganManager>(Obj("Mulligan", battle.transform))
-                .Set("_discardPileManager", discard).Set("_handManager", handManager).Set("_mulliganPanel", mulliganPanel);
+                .Set("_discardPileManager", discard).Set("_handManager", handManager).Set("_mulliganPanel", mulliganPanel)
+                .Set("_maxMulligansAmount", 1); // one card swapped a battle
             var selection = Add<SelectionManager>(Obj("Selection", battle.transform))
                 .Set("_cameraManager", cameraManager).Set("_cardWaitPosition", waitPosition.transform)
                 .Set("_playerDamagable", playerHealth).Set("_mulliganManager", mulligan);

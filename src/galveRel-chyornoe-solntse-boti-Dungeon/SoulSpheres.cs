@@ -67,6 +67,8 @@ public class SoulSpheres : MonoBehaviour
     {
         GameEvents.OnUnitHealthChanged -= OnUnitHealthChanged;
         _moveTween?.Kill();
+        if (_meshesCombined)
+            Destroy(GetComponent<MeshFilter>().mesh);
     }
 
     // ========== Public API ==========

@@ -139,7 +139,7 @@ public class DeckManager : MonoBehaviour
 
         int randomIndex = Random.Range(0, _deck.Count);
         CardDataSO card = _deck[randomIndex];
-        RemoveInstanceAt(randomIndex);
+        RemoveInstanceAt(_instances.FindIndex(instance => instance != null && instance.RuntimeData == card));
         return card;
     }
 

@@ -52,6 +52,7 @@ public class TurnManager : MonoBehaviour
     [SerializeField, Tooltip("Кнопка взятия карты.")] private InteractableButton _takeCardButton;
     [SerializeField, Tooltip("Кнопка взятия души.")] private InteractableButton _takeSoulsButton;
     [SerializeField, Tooltip("Кнопка муллигана.")] private InteractableButton[] _mulliganButtons;
+    private UnityAction[] _mulliganListeners;
 
 
     private int _turnCount = 0;
@@ -101,7 +102,9 @@ public class TurnManager : MonoBehaviour
             _takeSoulsButton.OnClick.AddListener(OnTakeSouls);
         if (_mulliganButtons != null && _mulliganButtons.Length > 0)
         {
-            System.Array.ForEach(_mulliganButtons, _mulliganButton => _mulliganButton.OnClick.AddListener(() => StartMulligan(_mulliganButton.gameObject)));
+            _mulliganListeners = System.Array.ConvertAll(_mulliganButtons, _mulliganButton => (UnityAction)(() => StartMulligan(_mulliganButton.gameObject)));
+            for (int i = 0; i < _mulliganButtons.Length; i++)
+                _mulliganButtons[i].OnClick.AddListener(_mulliganListeners[i]);
             Debug.Log("На кнопки муллигана повешены события!");
         }
 
@@ -119,8 +122,9 @@ public class TurnManager : MonoBehaviour
             _takeCardButton.OnClick.RemoveListener(OnTakeCard);
         if (_takeSoulsButton != null)
             _takeSoulsButton.OnClick.RemoveListener(OnTakeSouls);
-        if (_mulliganButtons != null && _mulliganButtons.Length > 0)
-                System.Array.ForEach(_mulliganButtons, _mulliganButton => _mulliganButton.OnClick.RemoveListener(() => StartMulligan(_mulliganButton.gameObject)));
+        if (_mulliganListeners != null)
+            for (int i = 0; i < _mulliganButtons.Length; i++)
+                _mulliganButtons[i].OnClick.RemoveListener(_mulliganListeners[i]);
     }
 
     public void StartTurnPreparation()

@@ -20,6 +20,7 @@ public class CardOutline : MonoBehaviour
 
     private RectTransform _outlineRect;
     private bool _outlineVisible;
+    private Sprite _whiteSprite;
 
     public Color OutlineColor
     {
@@ -60,6 +61,15 @@ public class CardOutline : MonoBehaviour
         OutlineVisible = false;
     }
 
+    private void OnDestroy()
+    {
+        if (_whiteSprite != null)
+        {
+            Destroy(_whiteSprite.texture);
+            Destroy(_whiteSprite);
+        }
+    }
+
     private void CreateOutlineImage()
     {
         GameObject outlineGO = new GameObject("Outline", typeof(RectTransform), typeof(Image));
@@ -83,7 +93,7 @@ public class CardOutline : MonoBehaviour
             Texture2D whiteTex = new Texture2D(1, 1);
             whiteTex.SetPixel(0, 0, Color.white);
             whiteTex.Apply();
-            _outlineImage.sprite = Sprite.Create(whiteTex, new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f));
+            _outlineImage.sprite = _whiteSprite = Sprite.Create(whiteTex, new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f));
         }
 
         _outlineRect = _outlineImage.rectTransform;

@@ -89,7 +89,7 @@ public class MulliganButtonAnimations : MonoBehaviour
             transform
                 .DORotate(_mulliganActiveRotation, _animationDuration / 2)
                 .SetEase(_animationEase)
-                .SetLoops(2);
+                .SetLoops(2, LoopType.Yoyo);
     }
 
     private void OnMulliganEnd()
