@@ -29,6 +29,14 @@ namespace Game.Tests
             Choose("ПРОДОЛЖИТЬ");
             Assert.True(OnMap);
             Assert.Equal(RunContractEffect.BurningSouls, Assert.Single(Held()).Effect);
+
+            node = ToEvent("EVENT_UNIVERSAL_BURNING_CHOICE"); // the mechanic's contract left unassigned: the event still ends
+            var database = (NodeEventDatabaseSO)Serialized.Get(Find<LimbaRun.NodeEventSystem>(), "_database");
+            Serialized.Set(database.Find("EVENT_UNIVERSAL_BURNING_CHOICE").Mechanic, "_contract", null);
+            Choose("ПРОДОЛЖИТЬ");
+            Assert.True(OnMap);
+            Assert.Empty(Held());
+            Assert.Equal(NodeState.COMPLETED, Map.CurrentMap.FindNode(node).State);
         }
 
         [Fact]

@@ -42,6 +42,8 @@ namespace LimbaRun
             {
                 if (_context.Contracts != null && _context.Contracts.Acquire(_mechanic.Contract))
                     _context.Finish(_mechanic.CompletionDialogueId);
+                else
+                    _context.Finish();
             });
         }
     }
