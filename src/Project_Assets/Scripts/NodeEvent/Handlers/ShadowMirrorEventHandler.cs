@@ -56,6 +56,7 @@ namespace LimbaRun
                 if (replaced != copiesToCreate)
                 {
                     Debug.LogError("[ShadowMirror] Не удалось заменить выбранную группу карт.");
+                    _context.Finish();
                     return;
                 }
 
