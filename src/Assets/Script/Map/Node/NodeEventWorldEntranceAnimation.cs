@@ -22,7 +22,7 @@ public sealed class NodeEventWorldEntranceAnimation : MonoBehaviour
 
 	public void Play()
 	{
-		_entranceTween?.Kill();
+		_entranceTween?.Kill(true);
 
 		Vector3 targetPosition = transform.localPosition;
 		transform.localPosition = targetPosition + _startOffset;
@@ -40,7 +40,7 @@ public sealed class NodeEventWorldEntranceAnimation : MonoBehaviour
 
 	private void OnDisable()
 	{
-		_entranceTween?.Kill();
+		_entranceTween?.Kill(true);
 		_entranceTween = null;
 	}
 }
