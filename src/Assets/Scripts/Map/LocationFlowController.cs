@@ -258,7 +258,7 @@ public class LocationFlowController : MonoBehaviour
             if (_runManager == null)
                 Debug.LogWarning("[LocationFlow] IRunManager не назначен — Греховность не отслеживается, Run продолжается по умолчанию.");
 
-            if (runContinues)
+            if (runContinues || _returnToMapAfterAnyBattle)
                 ReturnToMap();
             else
                 TriggerRunFailed();
@@ -399,7 +399,7 @@ public class LocationFlowController : MonoBehaviour
             yield return PlayDialogueAndWait(_secondChanceDialogueId);
         }
 
-        if (runContinues)
+        if (runContinues || _returnToMapAfterAnyBattle)
             ReturnToMap();
         else
             TriggerRunFailed();
