@@ -335,9 +335,9 @@ public sealed class NodeEventView : MonoBehaviour
             return;
 
         _rewardExchangeConfirmed = confirmed;
-        _rewardPlayerOffset = demonCards.Count;
         _spawnedDemonField = SpawnCardsInto(demonCards, _upperCardContainer,
             demonFieldPrefab, 0, demonGroup: true);
+        _rewardPlayerOffset = _spawnedCards.Count;
         _spawnedField = SpawnCardsInto(playerCards, _contentRoot, _activeCardFieldPrefab,
             _rewardPlayerOffset, demonGroup: false);
         PrepareCardConfirmation();
