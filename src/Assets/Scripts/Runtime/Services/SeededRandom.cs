@@ -17,7 +17,7 @@ public class SeededRandom
             uint r = (t ^ (t >> 15)) * (t | 1);
             r ^= r + ((r ^ (r >> 7)) * (r | 61));
             _state = t;
-            return r / 4294967296f;
+            return System.Math.Min(r / 4294967296f, 0.99999994f); // верхние значения r округляются до 1f
         }
     }
 
