@@ -218,7 +218,7 @@ public sealed class TempContractPanel : MonoBehaviour, IEscapeDismissible
     private float EvaluateTransition(float normalized, bool opening)
     {
         normalized = Mathf.Clamp01(normalized);
-        if (_transitionCurve == null)
+        if (_transitionCurve == null || _transitionCurve.length == 0)
             return Mathf.SmoothStep(0f, 1f, normalized);
 
         return opening
