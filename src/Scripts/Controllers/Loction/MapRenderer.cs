@@ -590,7 +590,7 @@ public class MapRenderer : MonoBehaviour
 
     private void UpdateEdgeStates()
     {
-        if (_map == null)
+        if (_map?.Nodes == null || _map.Edges == null)
         {
             return;
         }
