@@ -50,6 +50,7 @@ namespace LimbaRun
 
         public void StartEvent(string eventId, string sourceNodeId)
         {
+            StopWaitingForDialogue();
             _context?.CancelPendingDialogue();
             _sourceNodeId = sourceNodeId;
             _definition = _database != null ? _database.Find(eventId) : null;
