@@ -87,6 +87,15 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AFlameGoingOutTakesTheCameraAndAHandCardBringsItBack()
+        {
+            Find<RunManager>().LoseSin();
+            Assert.Equal(CameraManager.CameraView.Candles, Find<CameraManager>().CurrentView);
+            Click(Hand.CardsInHand[0]); // the hand's view was the one before the candles
+            Assert.Equal(CameraManager.CameraView.Hand, Find<CameraManager>().CurrentView);
+        }
+
+        [Fact]
         public void TheLeverRunsTheAutoBattleKillsForABountyAndThenTheDemonPlays()
         {
             Card ghoul = Play("Ghoul", 1, 3);

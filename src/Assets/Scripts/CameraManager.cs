@@ -104,7 +104,7 @@ public class CameraManager : MonoBehaviour
         int targetIndex = (int)view;
         if (targetIndex >= 0 && targetIndex < _activeCameras.Length)
         {
-            if (targetIndex == _currentIndex) return;
+            if (targetIndex == _currentIndex && _currentView != CameraView.Candles) return;
             SetActiveCamera(targetIndex);
             GameEvents.InvokeManualCameraSwitched(CurrentView);
         }
