@@ -171,7 +171,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ALineStartedByIdCallsItsFlowBackWhenTheRunDropsItOrNoBubbleIsLeft()
+        public void ALineStartedByIdCallsItsFlowBackOnlyWhenItIsDoneDroppedOrHasNoBubble()
         {
             var dialogue = Find<DialogueManager>();
             var completed = new System.Collections.Generic.List<string>();
@@ -182,6 +182,20 @@ namespace Game.Tests
             dialogue.ResetRunMemory();
             Assert.Equal(new[] { "limba.battle.won" }, completed);
             Assert.Null(Said);
+
+            GameObject bubble = At("Dialogue/DialogueBubble_limba");
+            dialogue.StartDialogue("limba.location.enter");
+            DialogueEvents.SetPresentationAvailable(false);
+            bubble.SetActive(false);
+            DialogueEvents.SetPresentationAvailable(true); // the bubble refuses the line, which waits for it
+            Assert.Single(completed);
+            bubble.SetActive(true);
+            DialogueEvents.SetPresentationAvailable(false);
+            DialogueEvents.SetPresentationAvailable(true);
+            Do("wait 1");
+            Assert.Equal("Лимб ждёт. Выбирай дорогу.", Said);
+            SkipLines();
+            Assert.Equal(new[] { "limba.battle.won", "limba.location.enter" }, completed);
 
             Object.Destroy(At("Dialogue/DialogueBubble_limba"));
             Do("wait 0.1");

@@ -1044,7 +1044,7 @@ public class DialogueManager : MonoBehaviour, IDialogueSystem
         }
 
         Play(request);
-        return ReferenceEquals(_active, request);
+        return ReferenceEquals(_active, request) || _queue.Contains(request);
     }
 
     private void PlayNext()
