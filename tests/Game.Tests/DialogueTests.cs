@@ -204,6 +204,22 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ADemonSetUpWhileALineHoldsTheCameraHandsItBack()
+        {
+            var cameras = Find<CameraManager>();
+            PlayerSouls.TakeDamage(15);
+            Do("wait 2");
+            Assert.Equal(LowSouls, Said);
+            Assert.Equal(CameraManager.CameraView.Return, cameras.CurrentView);
+
+            LocationEvents.InvokeDemonSetupRequested("limba");
+            Do("wait 0.5");
+            Assert.Null(Said);
+            Assert.Equal(CameraManager.CameraView.Hand, cameras.CurrentView);
+            Assert.True(cameras.CanSwitchView);
+        }
+
+        [Fact]
         public void AConditionComparesNumbersAndTextAndALineKeepsToItsTriggerAndDemon()
         {
             var line = new DialogueLineData

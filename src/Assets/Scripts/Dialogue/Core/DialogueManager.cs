@@ -465,6 +465,7 @@ public class DialogueManager : MonoBehaviour, IDialogueSystem
         {
             _view?.HideImmediate();
             _active = null;
+            ReleasePresentationFocus();
         }
 
         _activeDemonId = string.IsNullOrWhiteSpace(demonId) ? _fallbackDemonId : demonId;
