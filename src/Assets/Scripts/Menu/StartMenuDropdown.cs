@@ -112,9 +112,9 @@ public sealed class StartMenuDropdown : MonoBehaviour
         KillTweens();
         SetSubButtonsInteractable(false);
 
-        _adventureButton.DOAnchorPos(_adventurePosition + Vector2.up * _adventureStartOffset, _duration * 0.8f, false)
+        _adventureButton.DOAnchorPos(_adventurePosition + Vector2.up * ScaleVerticalOffset(_adventureStartOffset), _duration * 0.8f, false)
             .SetEase(Ease.InCubic).SetUpdate(true);
-        _tutorialButton.DOAnchorPos(_tutorialPosition + Vector2.up * _tutorialStartOffset, _duration, false)
+        _tutorialButton.DOAnchorPos(_tutorialPosition + Vector2.up * ScaleVerticalOffset(_tutorialStartOffset), _duration, false)
             .SetEase(Ease.InCubic).SetUpdate(true);
         _adventureCanvasGroup.DOFade(0f, _duration * 0.65f).SetUpdate(true);
         _tutorialCanvasGroup.DOFade(0f, _duration * 0.75f).SetUpdate(true).OnComplete(HideSubButtons);
