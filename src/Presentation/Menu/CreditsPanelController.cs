@@ -289,7 +289,7 @@ public sealed class CreditsPanelController : MonoBehaviour, IEscapeDismissible
     {
         _blurredBackdrop = CreateRawImage(transform, "CreditsBlurredBackdrop");
         Stretch(_blurredBackdrop.rectTransform);
-        Material source = _blurredBackdrop.material != null ? _blurredBackdrop.material : blurTemplate;
+        Material source = _blurredBackdrop.material != null && _blurredBackdrop.material != Graphic.defaultGraphicMaterial ? _blurredBackdrop.material : blurTemplate;
         _blurMaterial = CreateBlurMaterial(source);
         _blurredBackdrop.material = _blurMaterial;
         _blurredBackdrop.color = Color.white;
