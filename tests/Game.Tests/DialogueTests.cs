@@ -171,7 +171,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ALineStartedByIdCallsItsFlowBackWhenTheRunDropsItOrNoBubbleIsLeft()
+        public void ALineStartedByIdCallsItsFlowBackOnlyWhenItIsDoneDroppedOrHasNoBubble()
         {
             var dialogue = Find<DialogueManager>();
             var completed = new System.Collections.Generic.List<string>();
@@ -183,10 +183,40 @@ namespace Game.Tests
             Assert.Equal(new[] { "limba.battle.won" }, completed);
             Assert.Null(Said);
 
+            GameObject bubble = At("Dialogue/DialogueBubble_limba");
+            dialogue.StartDialogue("limba.location.enter");
+            DialogueEvents.SetPresentationAvailable(false);
+            bubble.SetActive(false);
+            DialogueEvents.SetPresentationAvailable(true); // the bubble refuses the line, which waits for it
+            Assert.Single(completed);
+            bubble.SetActive(true);
+            DialogueEvents.SetPresentationAvailable(false);
+            DialogueEvents.SetPresentationAvailable(true);
+            Do("wait 1");
+            Assert.Equal("Лимб ждёт. Выбирай дорогу.", Said);
+            SkipLines();
+            Assert.Equal(new[] { "limba.battle.won", "limba.location.enter" }, completed);
+
             Object.Destroy(At("Dialogue/DialogueBubble_limba"));
             Do("wait 0.1");
             dialogue.StartDialogue("limba.contract.second_chance");
             Assert.Equal("limba.contract.second_chance", completed.Last());
+        }
+
+        [Fact]
+        public void ADemonSetUpWhileALineHoldsTheCameraHandsItBack()
+        {
+            var cameras = Find<CameraManager>();
+            PlayerSouls.TakeDamage(15);
+            Do("wait 2");
+            Assert.Equal(LowSouls, Said);
+            Assert.Equal(CameraManager.CameraView.Return, cameras.CurrentView);
+
+            LocationEvents.InvokeDemonSetupRequested("limba");
+            Do("wait 0.5");
+            Assert.Null(Said);
+            Assert.Equal(CameraManager.CameraView.Hand, cameras.CurrentView);
+            Assert.True(cameras.CanSwitchView);
         }
 
         [Fact]

@@ -465,6 +465,7 @@ public class DialogueManager : MonoBehaviour, IDialogueSystem
         {
             _view?.HideImmediate();
             _active = null;
+            ReleasePresentationFocus();
         }
 
         _activeDemonId = string.IsNullOrWhiteSpace(demonId) ? _fallbackDemonId : demonId;
@@ -1044,7 +1045,7 @@ public class DialogueManager : MonoBehaviour, IDialogueSystem
         }
 
         Play(request);
-        return ReferenceEquals(_active, request);
+        return ReferenceEquals(_active, request) || _queue.Contains(request);
     }
 
     private void PlayNext()
