@@ -33,6 +33,7 @@ namespace Game.Tests
             Assert.True(pause == null);
             Assert.NotNull(Find<MenuController>());
             Assert.Equal(1f, Time.timeScale);
+            Assert.DoesNotContain(Log, line => line.Contains("Exception"));
 
             Do("key Escape", $"click {Menu}/Buttons/MainMenuButton", "wait 1", "scene");
             Assert.EndsWith("Menu", Output.ToString().Trim());
