@@ -498,7 +498,7 @@ public class DialogueManager : MonoBehaviour, IDialogueSystem
         }
     }
 
-    private void HandleBattleStarted(int strongholdId)
+    private void HandleBattleStarted(int battleIndex)
     {
         _isEventNodeActive = false;
         _isBossBattle = false;
