@@ -273,7 +273,7 @@ public sealed class DialogueBattleBridge : MonoBehaviour, IDialogueContextProvid
         DialogueEvents.Raise(new DialogueContext { TriggerType = DialogueTriggerType.DemonRuleActivated, DemonRuleId = ruleId });
     }
 
-    private void HandleLocationStarted(string locationType)
+    private void HandleLocationStarted(string locationId)
     {
         _battleActive = false;
         _lastSectionIndex = -1;
@@ -411,7 +411,7 @@ public sealed class DialogueBattleBridge : MonoBehaviour, IDialogueContextProvid
         _lastPlayerActivityAt = Time.unscaledTime;
     }
 
-    private void HandleNodeClicked(string branchId)
+    private void HandleNodeClicked(string nodeId)
     {
         StopHints();
     }
