@@ -206,7 +206,7 @@ public static class GameEvents
     /// <summary>Началась подготовка хода.</summary>
     public static void InvokeTurnPreparationStarted() => OnTurnPreparationStarted?.Invoke();
 
-    public static void InvokeCardDamaged(Card card, int damage) { OnCardDamaged?.Invoke(card, damage); }
+    public static void InvokeCardDamaged(Card card, int healthDelta) { OnCardDamaged?.Invoke(card, healthDelta); }
 
     /// <summary>Сообщить, что не хватает душ.</summary>
     public static void InvokeInsufficientSouls() => OnInsufficientSouls?.Invoke();
