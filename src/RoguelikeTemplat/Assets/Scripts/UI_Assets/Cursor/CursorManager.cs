@@ -154,8 +154,7 @@ public class CursorManager : MonoBehaviour
 
     private void DetermineResolutionMode()
     {
-        bool high = Screen.dpi > 120f || Screen.width > 1920 || Screen.height > 1080;
-        _useHighRes = high;
+        _useHighRes = Screen.dpi > 120f || Screen.width > 1920 || Screen.height > 1080;
         _lastScreenWidth = Screen.width;
         _lastScreenHeight = Screen.height;
     }
