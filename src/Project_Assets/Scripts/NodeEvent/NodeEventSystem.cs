@@ -171,7 +171,7 @@ namespace LimbaRun
                 "EVENT_LIMBO_SHADOW_MIRROR" => "limba.event.shadow_mirror.decline",
                 "EVENT_UNIVERSAL_DRAINING_WELL" => "limba.event.draining_well.decline",
                 "EVENT_UNIVERSAL_BURNING_CHOICE" => "limba.event.burning_choice.decline",
-                _ => (string)null
+                _ => null
             };
 
             if (_context != null)
