@@ -37,10 +37,10 @@ namespace LimbaRun
                 return;
 
             var choice = _mechanic.Choices[index];
-            var deckSizeLoss = Mathf.Abs(_mechanic.DeckSizeDelta);
+            var deckSizeChange = Mathf.Abs(_mechanic.DeckSizeDelta);
             if (choice.IsCorrect)
             {
-                _context.Deck.AdjustMaxDeckSize(deckSizeLoss);
+                _context.Deck.AdjustMaxDeckSize(deckSizeChange);
                 if (_mechanic.VoidCard != null)
                 {
                     _context.Deck.AddInstance(_context.Deck.CreateInstance(
@@ -53,7 +53,7 @@ namespace LimbaRun
                 return;
             }
 
-            _context.Deck.AdjustMaxDeckSize(-deckSizeLoss);
+            _context.Deck.AdjustMaxDeckSize(-deckSizeChange);
             _context.RunDialogue(choice.ResultDialogueId, () => ShowRemovalCards(choice));
         }
 
