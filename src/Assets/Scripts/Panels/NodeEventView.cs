@@ -449,7 +449,7 @@ public sealed class NodeEventView : MonoBehaviour
         PrepareResolutionAnimation();
         Sequence sequence = DOTween.Sequence().SetUpdate(true);
         int demonCardCount = _rewardExchangeConfirmed != null ? _rewardPlayerOffset : 0;
-        var stackExitTweens = new List<(RectTransform Card, bool Demon)>();
+        var stackExitCards = new List<(RectTransform Card, bool Demon)>();
         float lastGatherCompletion = 0f;
         for (int i = 0; i < _spawnedCards.Count; i++)
         {
@@ -478,12 +478,12 @@ public sealed class NodeEventView : MonoBehaviour
                 .SetEase(TweenEaseUtility.Resolve(_cardsGatherEase)));
             sequence.Insert(start, card.DOLocalRotate(Vector3.zero, _cardsGatherDuration)
                 .SetEase(TweenEaseUtility.Resolve(_cardsGatherEase)));
-            stackExitTweens.Add((card, moveToDemonContainer));
+            stackExitCards.Add((card, moveToDemonContainer));
             lastGatherCompletion = Mathf.Max(lastGatherCompletion, start + _cardsGatherDuration);
         }
 
         float exitStart = lastGatherCompletion + _stackExitDelay;
-        foreach ((RectTransform card, bool demon) in stackExitTweens)
+        foreach ((RectTransform card, bool demon) in stackExitCards)
         {
             Vector2 exitOffset = demon ? _demonStackExitOffset : _playerStackExitOffset;
             sequence.Insert(exitStart, card.DOAnchorPos(exitOffset, _stackExitDuration)
