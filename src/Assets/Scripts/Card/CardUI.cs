@@ -238,18 +238,18 @@ public class CardUI : MonoBehaviour
     {
         if (_card == null || _cardData == null) return;
 
-        CardDataSO dt = _cardData.Data;
-        if (dt == null) return;
-        ApplyTextColors(dt);
+        CardDataSO data = _cardData.Data;
+        if (data == null) return;
+        ApplyTextColors(data);
         if (_costText != null)
         {
-            _costText.text = dt.cost.ToString();
-            _costText.gameObject.SetActive(!dt.hideCost);
+            _costText.text = data.cost.ToString();
+            _costText.gameObject.SetActive(!data.hideCost);
         }
 
-        var isShowHealth = dt.cardType != CardType.Spell;
-        var isShowDamage = (dt.cardType == CardType.Creature) 
-                           || (dt.cardType == CardType.Spell && _cardData.Damage > 0);
+        var isShowHealth = data.cardType != CardType.Spell;
+        var isShowDamage = (data.cardType == CardType.Creature) 
+                           || (data.cardType == CardType.Spell && _cardData.Damage > 0);
         
         if (_healthText != null)
         {
@@ -262,18 +262,18 @@ public class CardUI : MonoBehaviour
 
         if (_cardDescriptionText != null)
         {
-            _cardDescriptionText.text = dt.FormatDescription(_cardData.Damage, _cardData.MaxHealth);
+            _cardDescriptionText.text = data.FormatDescription(_cardData.Damage, _cardData.MaxHealth);
         }
         if (_damageText != null)
         {
             _damageText.text = _cardData.Damage.ToString();
-            _damageText.color = dt.damageColor;
+            _damageText.color = data.damageColor;
         }
 
         if (_healthText != null)
         {
             _healthText.text = _cardData.CurrentHealth.ToString();
-            _healthText.color = dt.healthColor;
+            _healthText.color = data.healthColor;
         }
     }
 
