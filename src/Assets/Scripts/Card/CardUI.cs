@@ -463,7 +463,6 @@ public class CardUI : MonoBehaviour
         }
 
         ResetStatChangeFeedback();
-        TMP_Text healthText = _healthText;
         UpdateUI();
         if (delta == 0)
         {
@@ -472,7 +471,7 @@ public class CardUI : MonoBehaviour
 
         bool decreased = delta < 0;
         Color feedbackColor = decreased ? GetDecreaseStatColor(_cardData != null ? _cardData.Data : _visualData) : _increasedStatColor;
-        PlayStatChangeFeedback(healthText, feedbackColor, GetDefaultStatColor(CardRuntimeStat.Health), true);
+        PlayStatChangeFeedback(_healthText, feedbackColor, GetDefaultStatColor(CardRuntimeStat.Health), true);
     }
 
     private void PlayStatChangeFeedback(
