@@ -279,14 +279,14 @@ public class Card : MonoBehaviour
     {
         _moveTween?.Kill();
 
-        float ease = duration ?? _moveDuration;
+        float moveDuration = duration ?? _moveDuration;
 
         if (!IsValidRotation(rotation))
             rotation = transform.rotation;
 
         _moveTween = DOTween.Sequence()
-            .Join(transform.DOMove(position, ease).SetEase(TweenEaseUtility.Resolve(_selectionEase)))
-            .Join(transform.DORotateQuaternion(rotation.normalized, ease).SetEase(TweenEaseUtility.Resolve(_selectionEase)));
+            .Join(transform.DOMove(position, moveDuration).SetEase(TweenEaseUtility.Resolve(_selectionEase)))
+            .Join(transform.DORotateQuaternion(rotation.normalized, moveDuration).SetEase(TweenEaseUtility.Resolve(_selectionEase)));
     }
 
 
