@@ -347,7 +347,7 @@ public class AttackService : IAttackService
     /// <summary>
     /// Выполняет пронзающую атаку.
     /// </summary>
-    private IEnumerator PerformPiercingAttack(Card attacker, Slot attackerSlot, int damage, bool addToAttackedCards = true)
+    private IEnumerator PerformPiercingAttack(Card attacker, Slot attackerSlot, int damage, bool registerAttack = true)
     {
         List<Card> targets = GetTargetsInColumn(attacker, attackerSlot);
         int attackerLine = _slotService.GetLineNumber(attackerSlot);
@@ -406,7 +406,7 @@ public class AttackService : IAttackService
             }
         }
 
-        if (addToAttackedCards && anyDamageDealt)
+        if (registerAttack && anyDamageDealt)
         {
             yield return _tagService.ProcessTagsForCard(attacker, TagTrigger.OnAttack);
         }
