@@ -245,9 +245,9 @@ public class TagService : ITagService, System.IDisposable
         slotA.Occupy(cardB);
     }
     
-    private void OnCardDamagedHandler(Card card, int damage)
+    private void OnCardDamagedHandler(Card card, int delta)
     {
-        if (card != null && damage < 0)
+        if (card != null && delta < 0)
         {
             card.StartCoroutine(ProcessTagsForCard(card, TagTrigger.OnDamaged));
         }
