@@ -102,7 +102,7 @@ public class TurnManager : MonoBehaviour
             _takeSoulsButton.OnClick.AddListener(OnTakeSouls);
         if (_mulliganButtons != null && _mulliganButtons.Length > 0)
         {
-            _mulliganListeners = System.Array.ConvertAll(_mulliganButtons, _mulliganButton => (UnityAction)(() => StartMulligan(_mulliganButton.gameObject)));
+            _mulliganListeners = System.Array.ConvertAll(_mulliganButtons, mulliganButton => (UnityAction)(() => StartMulligan(mulliganButton.gameObject)));
             for (int i = 0; i < _mulliganButtons.Length; i++)
                 _mulliganButtons[i].OnClick.AddListener(_mulliganListeners[i]);
             Debug.Log("На кнопки муллигана повешены события!");
@@ -273,7 +273,7 @@ public class TurnManager : MonoBehaviour
         }
 
         if (_mulliganButtons != null)
-            System.Array.ForEach(_mulliganButtons, _mulliganButton => _mulliganButton.gameObject.SetActive(true));
+            System.Array.ForEach(_mulliganButtons, mulliganButton => mulliganButton.gameObject.SetActive(true));
 
         StartTurnPreparation();
     }
