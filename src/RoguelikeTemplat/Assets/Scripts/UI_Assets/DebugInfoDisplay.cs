@@ -61,8 +61,7 @@ public class DebugInfoDisplay : MonoBehaviour
 
         if (module != null)
         {
-            string moduleName = module.name;
-            _moduleText.text = $"Модуль бота: {moduleName}";
+            _moduleText.text = $"Модуль бота: {module.name}";
         }
         else
         {
